@@ -1,0 +1,24 @@
+using System;
+using System.Collections.Generic;
+
+namespace Castaway.Sim
+{
+    /// <summary>
+    /// Everything the filter is allowed to know about the world, as plain data.
+    /// The game fills one in from its node graph and RenderingServer; the tool
+    /// fills one in from the command line. Requirement checks read this and
+    /// nothing else, so the offline tool answers identically.
+    /// </summary>
+    public sealed class WorldView
+    {
+        public TimeOfDay TimeOfDay;
+        public Weather Weather;
+        public Rating Rating;
+        public DateTime Date = DateTime.Today;
+        public bool Seasonal = true;
+        public double NowHours;
+        public HashSet<string> Characters = new HashSet<string>();
+        public HashSet<string> Props = new HashSet<string>();
+        public HashSet<string> Anchors = new HashSet<string>();
+    }
+}
