@@ -1,6 +1,9 @@
+using System.Text.Json;
 using System.Text.Json.Serialization;
 
 namespace Castaway.Sim;
+
+public enum LaunchMode { Windowed, Screensaver, Configure, Preview, Help }
 
 public sealed class Settings
 {

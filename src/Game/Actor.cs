@@ -2,9 +2,12 @@ using Godot;
 using System;
 using System.Linq;
 using System.Collections.Generic;
+using Castaway.Sim;
 
 namespace Castaway.Game
 {
+	public enum Posture { Stand, Lie, Sit, Swim, Launch }
+
 	// An animated character that walks itself along its surface
 	public partial class Actor : Node3D
 	{

@@ -618,7 +618,7 @@ public partial class Director : Node
                     a.Stop();
                     a.Posture = Posture.Sit;
                     a.Seated = true;
-                    if (Fast) { a.HoldPose("sit_idle"); return null; }
+                    if (Fast) { a.HoldPose("sit_idle", 0); return null; }
                     float l0 = a.PlayLogical("sit", false, 1f, true, 0.2);
                     return new Timed(Math.Max(0.4, (double)l0), null,
                         () => a.PlayLogical("sit_idle"));
@@ -788,7 +788,7 @@ public partial class Director : Node
                     if (st.Flag("seat"))
                     {
                         a.Seated = true;
-                        a.HoldPose("sit_idle");
+                        a.HoldPose("sit_idle", 0);
                     }
                     else
                         a.Kneel();

@@ -35,7 +35,7 @@ public sealed class IdleBrain
     {
         var hit = d.IdleActs.Pick(d.View(), seen, d.Rng);
         if (hit == null) return false;
-        seen.NoteFinished(hit.Id, d.Clock.NowHours, recurring: true);
+        seen.NoteFinished(hit.Id, d.Clock.NowHours, witnessed: true);
         a.Tweaks.LookTarget = null;   // their idle look goes when the activity's own overrides start
         act = new Director.Activity(d, hit); actWeather = d.Now; Put("act");
         return true;
@@ -48,10 +48,10 @@ public sealed class IdleBrain
         if (who == "clive")
         {
             // Clive at night or in a downpour is probably in his hole
-            if (night || w.IsWet() || w == Weather.Snow || w == Weather.Cyclone)
+            if (night || WeatherSystem.IsWet(w) || w == Weather.Snow || w == Weather.Cyclone)
             {
                 if (doing == "hole") return;
-                if (doing != "to_hole") { Put("to_hole"); a.Visible = true; a.MoveTo(d.Island.Anchors["crab_hole"], walk: !night); return; }
+                if (doing != "to_hole") { Put("to_hole"); a.Visible = true; a.MoveTo(d.Island.Anchors["crab_hole"], run: !night); return; }
                 if (a.Arrived) { Put("hole"); a.Visible = false; a.Away = true; }
                 return;
             }
@@ -63,7 +63,7 @@ public sealed class IdleBrain
             var r = d.Rng; var t = new Vector3((float)(r.NextDouble() * 4 - 2), 0, (float)(r.NextDouble() * 3 - 1.5));
             var dest = Island.OnGround(c.X + t.X, c.Z + t.Z);
             if (Island.InWater(dest)) dest = c;   // if there was a stream across, he just has a small wander
-            a.MoveTo(dest, walk: false);
+            a.MoveTo(dest, run: false);
             wait = 2 + r.NextDouble() * 5;
             return;
         }
@@ -81,8 +81,8 @@ public sealed class IdleBrain
         {
             DropLeaf(a);
             if (doing == "sleep") return;
-            if (doing != "to_bed") { Put("to_bed"); a.SetFace(night ? "sleepy" : "scared"); a.MoveTo(d.Island.Anchors["shelter_bed"], walk: night == false && d.StormNow); return; }
-            if (a.Arrived) { Put("sleep"); a.LieDown(d.Island.Anchors["shelter_bed"], d.Island.AnchorYaw["shelter_bed"], lift: false); a.SetFace(night ? "sleepy" : "scared"); }
+            if (doing != "to_bed") { Put("to_bed"); a.SetFace(night ? "sleepy" : "scared"); a.MoveTo(d.Island.Anchors["shelter_bed"], run: night == false && d.StormNow); return; }
+            if (a.Arrived) { Put("sleep"); a.LieDown(d.Island.Anchors["shelter_bed"], d.Island.AnchorYaw["shelter_bed"], faceDown: false); a.SetFace(night ? "sleepy" : "scared"); }
             return;
         }
         if (doing == "sleep" || doing == "to_bed") { a.GetUp(); a.SetFace("neutral"); Put(null); wait = 3; return; }
@@ -99,7 +99,7 @@ public sealed class IdleBrain
         if (doing != null && doing.StartsWith("to_fix:") && a.Arrived)
         {
             Put("fixing:" + doing.Substring(7));
-            a.PlayLogical(a.HasLogical("fix") == true ? "fix" : "push", oneShot: true);
+            a.PlayLogical(a.HasLogical("fix") == true ? "fix" : "push", loop: false);
             wait = 5;
             return;
         }
@@ -108,7 +108,7 @@ public sealed class IdleBrain
             wait -= dt; if (wait > 0) return;
             var id = doing.Substring(7);
             d.Repair(id);
-            a.SetFace("happy"); a.PlayLogical("victory", oneShot: false);
+            a.SetFace("happy"); a.PlayLogical("victory", loop: true);
             Put(null);   // the next tick loops if there are more
             wait = 3; return;
         }
@@ -121,7 +121,7 @@ public sealed class IdleBrain
         }
         if (doing == "get_leaf" && a.Arrived)
         {
-            d.Props["palm_leaf"].Hold(a.Hand, new Vector3(0, 0.12f, 0));
+            d.Props["palm_leaf"].Hold(a.Hand, new Vector3(0, 0.12f, 0), Vector3.Zero);
             Put("leaf"); wait = 0;
         }
         if (doing == "leaf")
@@ -144,13 +144,13 @@ public sealed class IdleBrain
             {
                 // in the heat he mostly stays around the camp, under the wide canopy
                 if (r.NextDouble() < 0.55)
-                { var dest = d.Island.Anchors[r.Pick("palm_tall_base", "hammock_side", "shelter_front")]; a.MoveTo(dest); wait = 0.8; }
-                else { a.PlayLogical("fan", oneShot: true); wait = 4 + r.NextDouble() * 3; }
+                { var dest = d.Island.Anchors[r.Pick(new[] { "palm_tall_base", "hammock_side", "shelter_front" })]; a.MoveTo(dest); wait = 0.8; }
+                else { a.PlayLogical("fan", loop: false); wait = 4 + r.NextDouble() * 3; }
                 return;
             }
             if (r.NextDouble() < 0.55)
-            { var dest = d.Island.Anchors[r.Pick("camp_centre", "camp_fire", "beach_east", "beach_west")]; a.MoveTo(dest); wait = 0.8; }
-            else { a.PlayLogical("leaf_umbrella", oneShot: true); a.SetFace(r.NextDouble() < 0.5 ? "neutral" : "embarrassed"); wait = 4 + r.NextDouble() * 4; }
+            { var dest = d.Island.Anchors[r.Pick(new[] { "camp_centre", "camp_fire", "beach_east", "beach_west" })]; a.MoveTo(dest); wait = 0.8; }
+            else { a.PlayLogical("leaf_umbrella", loop: false); a.SetFace(r.NextDouble() < 0.5 ? "neutral" : "embarrassed"); wait = 4 + r.NextDouble() * 4; }
             return;
         }
         if (!a.Arrived) return;
@@ -159,11 +159,11 @@ public sealed class IdleBrain
         // Snow: a shiver and a cold look up.
         if (w == Weather.Snow)
         {
-            a.PlayLogical("shiver", oneShot: true); a.SetFace("surprised");
+            a.PlayLogical("shiver", loop: false); a.SetFace("surprised");
             a.Tweaks.LookTarget = a.GlobalPosition + new Vector3(0, 6, 2);
             wait = 4; return;
         }
-        if (w == Weather.Fog && rr.NextDouble() < 0.5) { a.PlayLogical("look_around", oneShot: true); a.SetFace("scared"); wait = 3; return; }
+        if (w == Weather.Fog && rr.NextDouble() < 0.5) { a.PlayLogical("look_around", loop: false); a.SetFace("scared"); wait = 3; return; }
         a.SetFace("neutral");
         a.Tweaks.LookTarget = null;
         // the idle-activity picker first
@@ -172,7 +172,7 @@ public sealed class IdleBrain
         string[] spots = { "camp_centre", "camp_fire", "crate", "beach_east", "beach_west", "shelter_front", "palm_tall_base" };
         var spot = d.Island.Anchors[rr.Pick(spots)];
         if (spot.DistanceTo(a.GlobalPosition) > 2) { a.MoveTo(spot); wait = 1 + rr.NextDouble() * 2; }
-        else { a.PlayLogical(rr.Pick("scratch_head", "look_around", "stretch", "yawn"), oneShot: true); wait = 3; }
+        else { a.PlayLogical(rr.Pick(new[] { "scratch_head", "look_around", "stretch", "yawn" }), loop: false); wait = 3; }
     }
     private void DropLeaf(Actor a)
     {

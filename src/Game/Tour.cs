@@ -257,7 +257,7 @@ public partial class Tour : Node
             foreach (var palm in palms)
             {
                 var at = new Vector3(palm.X, frank.GlobalPosition.Y, palm.Z - 2.2f);
-                D.Camera.Cue("wide");
+                D.Camera.Cue("wide", null);
                 D.Camera.Snap();
                 await Beside(frank, at, 8);
                 beside++;
@@ -287,7 +287,7 @@ public partial class Tour : Node
 
             Shot("frank-beside-palm");
             frank.GlobalPosition = start;
-            D.Camera.Cue("wide");
+            D.Camera.Cue("wide", null);
             D.Camera.Snap();
             Check(seen == beside, $"wide shot keeps Frank in sight beside every palm ({seen}/{beside}" +
                 (nothing.Count > 0 ? "; hidden at " + string.Join(" ", nothing) : "") + ")");
@@ -305,7 +305,7 @@ public partial class Tour : Node
         try
         {
             D.Clock.SetHour(10);
-            D.Camera.Cue("wide");
+            D.Camera.Cue("wide", null);
             foreach (var w in new[] { Weather.Sunny, Weather.Windy, Weather.Fog, Weather.Heatwave, Weather.LightRain })
             {
                 D.Weather.Force(w, D.Clock.NowHours, 1000);
@@ -400,7 +400,7 @@ public partial class Tour : Node
         foreach (var (hour, name) in new[] { (7.0, "time-0700"), (12.5, "time-1230"), (18.6, "time-1836"), (23.0, "time-2300") })
         {
             D.Clock.SetHour(hour);
-            D.Camera.Cue("wide");
+            D.Camera.Cue("wide", null);
             D.Camera.Snap();
             await Seconds(2.5);
             Shot(name);
@@ -579,17 +579,17 @@ public partial class Tour : Node
         {
             wsys.Force(w, D.Clock.NowHours, 6);
             await Seconds(secs);
-            D.Camera.Cue("wide");
+            D.Camera.Cue("wide", null);
             await Seconds(1.5);
             Shot($"weather-{name}");
             D.Camera.Cue("close", frank);
             await Seconds(2.5);
             Shot($"weather-{name}-close");
-            D.Camera.Cue("wide");
+            D.Camera.Cue("wide", null);
         }
 
         D.Clock.SetHour(11);
-        D.Camera.Cue("wide");
+        D.Camera.Cue("wide", null);
         await Weathered(Weather.Windy, 3, "windy");
         await Weathered(Weather.LightRain, 14, "light_rain");
         Check(D.Props["palm_leaf"].Holder != null, "light rain: Frank holds a palm leaf over his head");
@@ -633,7 +633,7 @@ public partial class Tour : Node
 
         // -- idle acts and the nightly turn --------------------
         D.Clock.SetHour(16);
-        D.Camera.Cue("wide");
+        D.Camera.Cue("wide", null);
         await Seconds(6);
         Shot("idle-afternoon");
         D.Clock.SetHour(22.5);
@@ -660,7 +660,7 @@ public partial class Tour : Node
         D.Camera.Cue("close", frank);
         await Seconds(2.5);
         Shot("tent-sleep");
-        D.Camera.Cue("wide");
+        D.Camera.Cue("wide", null);
         Check(!clive.Visible, "at night Clive is in his hole");
 
         // -- the save round-trips ---------------------

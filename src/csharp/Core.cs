@@ -42,7 +42,7 @@ namespace Castaway.Sim
         public static string Name(TimeOfDay t) => t.ToString().ToLowerInvariant();
     }
 
-    public enum Weather { Clear, Rain, Storm, Fog, LightRain, HeavyRain }
+    public enum Weather { Sunny, LightRain, HeavyRain, Thunderstorm, Windy, Fog, Heatwave, Cyclone, Snow }
 
     public static class Weathers
     {

@@ -18,7 +18,7 @@ public static class PoseSheet
         await root.ToSignal(root.GetTree(), SceneTree.SignalName.ProcessFrame);
         a.SetFace("sleepy"); b.SetFace("sleepy");
         a.LieDown(new Vector3(-1.5f, 0, 0), 0);
-        b.LieDown(new Vector3(1.5f, 0, 0), 0, rollPose: true);
+        b.LieDown(new Vector3(1.5f, 0, 0), 0, faceDown: true);
         a.SetProcess(false); b.SetProcess(false);
         root.AddChild(new Label3D { Text = "as clip", FontSize = 60, Position = new Vector3(-1.5f, 0.02f, 1.6f),
             RotationDegrees = new Vector3(-90, 0, 0), Modulate = Colors.Black });

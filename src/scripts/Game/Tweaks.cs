@@ -1,4 +1,3 @@
-using Castaway.Util;
 using Godot;
 
 namespace Castaway.Game;
