@@ -56,15 +56,19 @@ public sealed class WeatherSystem
         [Weather.Snow] = new[] { (Weather.Sunny, 6.0), (Weather.Fog, 2.0), (Weather.LightRain, 1.0) },
     };
 
+    // The weather the last Update saw: a hand-over shows between two calls, not within one.
+    Weather? reported;
+
     // Advance the weather to `now`. Returns true if the weather just changed hands.
     public bool Update(double now, double hourOfDay, Rng rng)
     {
-        var before = Effective(now);
+        var before = reported ?? Effective(now);
 
         if (!Dynamic)
         {
             State.Current = "sunny"; State.Next = null;
             State.SpellEndsHours = now + 24;
+            reported = Weather.Sunny;
             return before != Weather.Sunny;
         }
 
@@ -90,7 +94,8 @@ public sealed class WeatherSystem
         if (State.Next is not null && now - State.ChangeStartedHours > ChangeHours * 8)
         { State.Current = State.Next; State.Next = null; State.SpellEndsHours = now + Duration(Current, rng); }
 
-        return Effective(now) != before;
+        reported = Effective(now);
+        return reported != before;
     }
 
     static double Duration(Weather w, Rng rng)
