@@ -97,6 +97,7 @@ public partial class Main : Node3D
         // Preview mode (/p <HWND>): embed into the host window. Screensaver mode: full screen.
         if (Options.Mode == LaunchMode.Preview && !Preview.Attach(GetWindow(), Options.PreviewParent, out var previewNote))
         {
+            foreach (var d in Diagnostics) GD.Print("diagnostics: " + d);
             GD.Print("preview: " + previewNote);
             GetTree().Quit(0);
             return;

@@ -1,0 +1,7 @@
+// Stand-in for the Godot engine: the Euler angle order enum.
+namespace Godot;
+
+public enum EulerOrder
+{
+    Yxz = 2,
+}
