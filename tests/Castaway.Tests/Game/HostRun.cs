@@ -1,3 +1,5 @@
+using Castaway.Game;
+using Godot;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -16,6 +18,32 @@ static class HostRun
         Console.SetOut(output);
         try { return (Castaway.Host.Program.Run(["--path", Src, "--fixed-fps", "60", .. args], new StringReader(input)), output.ToString()); }
         finally { Console.SetOut(was); }
+    }
+
+    // The game started in a new tree as the host starts it, to be stepped frame by frame.
+    public static Main Start(params string[] args)
+    {
+        ProjectSettings.ResPath = Src;
+        OS.CmdlineArgs = OS.CmdlineUserArgs = args;
+        var main = new Main();
+        new SceneTree { FixedFps = true }.Root.AddChild(main);
+        return main;
+    }
+
+    // Runs frames of 1/60 s; false once the game has quit.
+    public static bool Frames(this Main main, double seconds, Func<bool> until = null)
+    {
+        for (int i = 0; i < seconds * 60; i++)
+            if (!main.GetTree().Iterate(1 / 60.0)) return false;
+            else if (until?.Invoke() == true) break;
+        return true;
+    }
+
+    public static string TempDir()
+    {
+        var d = Path.Combine(Path.GetTempPath(), "castaway-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(d);
+        return d;
     }
 
     static string Root()

@@ -1,0 +1,106 @@
+using Castaway.Game;
+using Castaway.Sim;
+using Godot;
+using Xunit;
+
+namespace Castaway.Tests;
+
+public class WorldTests
+{
+    [Fact]
+    public void TheIslandIsBuiltAndTheDayRunsWithIdleActs()
+    {
+        var main = HostRun.Start("--no-save", "--day-seconds=60", "--seed=7");
+        var d = main.Director;
+        Assert.Equal(GameContent.Characters.Length, d.Actors.Count);
+        Assert.Equal(GameContent.Props.Length, d.Props.Count);
+        d.AutoPick = false;
+        var log = new List<string>();
+        d.Log = log.Add;
+
+        string act = null, finished = null;
+        Assert.True(main.Frames(120, () =>
+        {
+            if (act != null && d.FrankActivity != act) finished = act;
+            act = d.FrankActivity ?? act;
+            return finished != null && log.Any(l => l.StartsWith("weather: "));
+        }));
+
+        Assert.NotNull(finished);
+        Assert.Contains(log, l => l.StartsWith("weather: "));
+        Assert.Equal(d.Clock.Hour, d.Sky.Hour, 3);
+    }
+
+    [Fact]
+    public void FrankHasEveryMoveTheIdleActsNameHisFaceAndHisHand()
+    {
+        var frank = HostRun.Start("--no-save").Director.Actors["frank"];
+        var moves = IdleContent.Load(new()).SelectMany(e => e.Sequence.Concat(e.Outcomes.SelectMany(o => o.Steps)))
+            .Where(s => s.Action is "play" or "gesture" or "emote" && s.Str("actor") == "frank")
+            .Select(s => s.Str("anim") ?? s.Str("gesture")).Where(m => m is not (null or "pushups")).Distinct().ToList();   // pushups is no clip (Director)
+
+        Assert.NotEmpty(moves);
+        Assert.All(moves, m => Assert.True(frank.HasLogical(m), m));
+        Assert.Single(frank.FindChildren("Face", "MeshInstance3D", true, false));
+        Assert.Single(frank.FindChildren("Beard", "MeshInstance3D", true, false));
+        Assert.Equal("Fist.R", Assert.IsType<BoneAttachment3D>(frank.Hand).BoneName);
+    }
+
+    [Fact]
+    public void TheScreensaverQuitsOnlyPastTheGraceAndTheJitter()
+    {
+        var main = HostRun.Start("--screensaver", "--test-mirror", "--no-save");
+        var mirror = main.GetChildren().OfType<Window>().Single();
+        Assert.Single(mirror.FindChildren("*", "Camera3D", true, false));
+
+        main.Frames(1);
+        main._Input(new InputEventKey { Keycode = Key.Space, Pressed = true });
+        main._Input(new InputEventMouseMotion { GlobalPosition = new Vector2(500, 500) });
+        Assert.True(main.Frames(1));
+        main._Input(new InputEventMouseMotion { GlobalPosition = new Vector2(510, 490) });
+        Assert.True(main.Frames(0.1));
+        main._Input(new InputEventMouseMotion { GlobalPosition = new Vector2(530, 500) });
+        Assert.False(main.Frames(0.1));
+
+        main = HostRun.Start("--screensaver", "--test-mirror", "--no-save");
+        main.Frames(2);
+        main.GetTree().PushInput(new InputEventKey { Keycode = Key.Space, Pressed = true }, main.GetChildren().OfType<Window>().Single());
+        Assert.False(main.Frames(0.1));
+    }
+
+    [Fact]
+    public void TheWorldIsSavedOnQuitAndReadBackWithTheSettings()
+    {
+        var dir = HostRun.TempDir();
+        File.WriteAllText(dir + "/settings.json", "{\"Rating\": \"family\", \"FpsCap\": 7}");
+        var main = HostRun.Start("--save-dir=" + dir, "--hour=9", "--seed=5");
+        Assert.Equal(("family", 60), (main.Settings.Rating, main.Settings.FpsCap));
+        main.Frames(1);
+        var minutes = main.Director.Save.SimMinutes;
+        main.GetTree().PushInput(new InputEventKey { Keycode = Key.Escape, Pressed = true });
+        Assert.False(main.Frames(0.1));
+        Assert.True(File.Exists(dir + "/world.json"));
+
+        main = HostRun.Start("--save-dir=" + dir, "--day-seconds=600");
+        Assert.Equal(minutes, main.Director.Save.SimMinutes, 3);
+    }
+
+    [Fact]
+    public void BadArgumentsAndInvalidUserEventsAreReported()
+    {
+        var data = HostRun.TempDir();
+        var was = System.Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        System.Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
+        try
+        {
+            var events = data + "/godot/app_userdata/Castaway Chronicles/events";
+            Directory.CreateDirectory(events);
+            File.WriteAllText(events + "/mine.json", "{\"schema_version\": 1, \"id\": \"Mine\"}");
+            var (code, output) = HostRun.Run("key Escape", "--", "--no-save", "--rating=spicy", "--diagnostics");
+            Assert.Equal(0, code);
+            Assert.Contains("diagnostics: argument: ", output);
+            Assert.Contains("diagnostics: event file skipped: " + events + "/mine.json: ", output);
+        }
+        finally { System.Environment.SetEnvironmentVariable("XDG_DATA_HOME", was); }
+    }
+}
