@@ -67,13 +67,7 @@ public enum Error
 {
     Ok = 0,
     Failed = 1,
-    FileNotFound = 7,
-    FileCantWrite = 13,
-    FileCantRead = 14,
     CantOpen = 19,
-    CantCreate = 20,
-    InvalidData = 30,
     InvalidParameter = 31,
     AlreadyExists = 32,
-    DoesNotExist = 33,
 }

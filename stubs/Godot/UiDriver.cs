@@ -199,6 +199,9 @@ internal static class UiDriver
                 yield return $"list, {list.ItemCount} rows" + (list.SelectedIndex >= 0 ? $", selected {list.SelectedIndex}" : "");
                 for (int i = 0; i < list.ItemCount; i++) yield return $"  {i} \"{list.GetItemText(i)}\"";
                 break;
+            case SubViewportContainer box:
+                foreach (var vp in box.GetChildren().OfType<SubViewport>()) yield return $"viewport {vp.Size.X}x{vp.Size.Y}";
+                break;
             case TabContainer tabs:
                 var titles = Enumerable.Range(0, tabs.Tabs().Count)
                     .Select(i => $"\"{tabs.GetTabTitle(i)}\"" + (i == tabs.CurrentTab ? " (current)" : ""));

@@ -20,9 +20,10 @@ static class HostRun
         finally { Console.SetOut(was); }
     }
 
-    // The game started in a new tree as the host starts it, to be stepped frame by frame.
+    // The game started in a new tree as the host starts it, with a fresh user://, to be stepped frame by frame.
     public static Main Start(params string[] args)
     {
+        NewUserDir();
         ProjectSettings.ResPath = Src;
         OS.CmdlineArgs = OS.CmdlineUserArgs = args;
         var main = new Main();
@@ -44,6 +45,14 @@ static class HostRun
         var d = Path.Combine(Path.GetTempPath(), "castaway-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(d);
         return d;
+    }
+
+    // A fresh user:// for the game (through XDG_DATA_HOME, as Godot finds it on Linux); returns its path.
+    public static string NewUserDir()
+    {
+        var data = TempDir();
+        System.Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
+        return data + "/godot/app_userdata/Castaway Chronicles";
     }
 
     static string Root()

@@ -88,19 +88,12 @@ public class WorldTests
     [Fact]
     public void BadArgumentsAndInvalidUserEventsAreReported()
     {
-        var data = HostRun.TempDir();
-        var was = System.Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-        System.Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
-        try
-        {
-            var events = data + "/godot/app_userdata/Castaway Chronicles/events";
-            Directory.CreateDirectory(events);
-            File.WriteAllText(events + "/mine.json", "{\"schema_version\": 1, \"id\": \"Mine\"}");
-            var (code, output) = HostRun.Run("key Escape", "--", "--no-save", "--rating=spicy", "--diagnostics");
-            Assert.Equal(0, code);
-            Assert.Contains("diagnostics: argument: ", output);
-            Assert.Contains("diagnostics: event file skipped: " + events + "/mine.json: ", output);
-        }
-        finally { System.Environment.SetEnvironmentVariable("XDG_DATA_HOME", was); }
+        var events = HostRun.NewUserDir() + "/events";
+        Directory.CreateDirectory(events);
+        File.WriteAllText(events + "/mine.json", "{\"schema_version\": 1, \"id\": \"Mine\"}");
+        var (code, output) = HostRun.Run("key Escape", "--", "--no-save", "--rating=spicy", "--diagnostics");
+        Assert.Equal(0, code);
+        Assert.Contains("diagnostics: argument: ", output);
+        Assert.Contains("diagnostics: event file skipped: " + events + "/mine.json: ", output);
     }
 }
