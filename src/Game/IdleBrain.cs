@@ -122,7 +122,7 @@ public sealed class IdleBrain
         if (doing == "get_leaf" && a.Arrived)
         {
             d.Props["palm_leaf"].Hold(a.Hand, new Vector3(0, 0.12f, 0), Vector3.Zero);
-            Put("leaf"); wait = 0;
+            Put("leaf"); wait = 0; leafTime = 0;
         }
         if (doing == "leaf")
         {
