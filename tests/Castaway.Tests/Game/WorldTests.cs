@@ -32,6 +32,23 @@ public class WorldTests
     }
 
     [Fact]
+    public void EachSpellOfRainOrHeatGetsAFullHoldOfThePalmLeaf()
+    {
+        var main = HostRun.Start("--no-save", "--seed=5", "--day-seconds=86400", "--hour=11");
+        var d = main.Director;
+        var leaf = d.Props["palm_leaf"];
+        d.AutoPick = false;
+
+        foreach (var (w, hold) in new[] { (Weather.LightRain, 20), (Weather.Sunny, 0), (Weather.Heatwave, 20) })
+        {
+            d.Weather.Force(w, d.Clock.NowHours, 6);
+            main.Frames(60, () => (leaf.Holder != null) == (hold > 0));
+            main.Frames(hold);
+            Assert.Equal(hold > 0, leaf.Holder != null);
+        }
+    }
+
+    [Fact]
     public void FrankHasEveryMoveTheIdleActsNameHisFaceAndHisHand()
     {
         var frank = HostRun.Start("--no-save").Director.Actors["frank"];
