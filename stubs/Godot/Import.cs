@@ -240,17 +240,6 @@ internal sealed class GltfImport
                     skeletonPath = Join(path, "Skeleton3D");
                     into.Children.Add(skeleton);
                 }
-                // Plain nodes hanging from a bone follow it through a BoneAttachment3D.
-                var attached = Children(n).Where(c => !joint[c] && !Skinned(c)).ToList();
-                if (attached.Count > 0 && skeleton != null)
-                {
-                    string bone = bones[boneOf[n]].Name, attachName = Unique(Importers.NodeName(bone));
-                    var at = Transform3D.Identity;
-                    for (int k = boneOf[n]; k >= 0; k = bones[k].Parent) at = bones[k].Pose * at;
-                    var attach = new Spec { Make = () => new BoneAttachment3D { Name = attachName, BoneName = bone, Transform = at } };
-                    skeleton.Children.Add(attach);
-                    AddChildren(attach, attached, Join(skeletonPath, attachName), skeleton);
-                }
                 AddChildren(into, Children(n).Where(c => joint[c]), path, skeleton);
                 continue;
             }
@@ -353,9 +342,7 @@ internal sealed class GltfImport
             name = string.Concat(name.Select(c => "/:,[".Contains(c) ? '_' : c));
             string unique = name;
             for (int k = 2; library.HasAnimation(unique); k++) unique = name + k;
-            string lower = name.ToLowerInvariant();
-            bool loop = lower.StartsWith("loop") || lower.EndsWith("loop") || lower.StartsWith("cycle") || lower.EndsWith("cycle");
-            var clip = new Animation { LoopMode = loop ? Animation.LoopModeEnum.Linear : Animation.LoopModeEnum.None };
+            var clip = new Animation();
             var samplers = Array(ga, "samplers").ToArray();
             var tracks = new Dictionary<(string, Animation.TrackType), int>();
             double length = 0;
