@@ -13,26 +13,16 @@ public readonly struct Variant
 
     public override string ToString() => Obj?.ToString() ?? "<null>";
 
-    public static implicit operator Variant(bool v) => new(v);
     public static implicit operator Variant(int v) => new(v);
-    public static implicit operator Variant(long v) => new(v);
     public static implicit operator Variant(float v) => new(v);
     public static implicit operator Variant(double v) => new(v);
-    public static implicit operator Variant(string v) => new(v);
-    public static implicit operator Variant(Vector2 v) => new(v);
     public static implicit operator Variant(Vector3 v) => new(v);
-    public static implicit operator Variant(Quaternion v) => new(v);
-    public static implicit operator Variant(Basis v) => new(v);
-    public static implicit operator Variant(Transform3D v) => new(v);
     public static implicit operator Variant(Color v) => new(v);
     public static implicit operator Variant(float[] v) => new(v);
     public static implicit operator Variant(int[] v) => new(v);
     public static implicit operator Variant(Vector2[] v) => new(v);
     public static implicit operator Variant(Vector3[] v) => new(v);
-    public static implicit operator Variant(StringName v) => new(v);
-    public static implicit operator Variant(NodePath v) => new(v);
     public static implicit operator Variant(GodotObject v) => new(v);
-    public static implicit operator Variant(Collections.Array v) => new(v);
 }
 
 public sealed class StringName
