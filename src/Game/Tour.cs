@@ -591,7 +591,7 @@ public partial class Tour : Node
         D.Clock.SetHour(11);
         D.Camera.Cue("wide", null);
         await Weathered(Weather.Windy, 3, "windy");
-        await Weathered(Weather.LightRain, 14, "light_rain");
+        await Weathered(Weather.LightRain, 12, "light_rain");
         Check(D.Props["palm_leaf"].Holder != null, "light rain: Frank holds a palm leaf over his head");
         Check(!clive.Visible, "light rain: Clive stays in his hole");
         var fishing = D.Scheduler.Events.First(e => e.Id == "fishing");
@@ -625,7 +625,7 @@ public partial class Tour : Node
 
         Check(D.Save.Damage.Count == 0, $"after the storm Frank repairs the damage ({since:0} s)");
         await Weathered(Weather.Fog, 3, "fog");
-        await Weathered(Weather.Heatwave, 14, "heatwave");
+        await Weathered(Weather.Heatwave, 12, "heatwave");
         Check(D.Props["palm_leaf"].Holder != null, "heatwave: Frank fans himself with the palm leaf");
         await Weathered(Weather.Snow, 10, "snow");
         await Weathered(Weather.Sunny, 3, "sunny");

@@ -228,7 +228,7 @@ public class AnimationMixer : Node
     }
 }
 
-// Keeps the current clip and its time running; it does not pose the skeleton.
+// Keeps the current clip and its time running, and poses the skeleton bones the clip tracks.
 public class AnimationPlayer : AnimationMixer
 {
     private string assigned = "";
@@ -252,6 +252,7 @@ public class AnimationPlayer : AnimationMixer
         }
         playing = true;
         ended = false;
+        StandInPose();
     }
 
     public void Seek(double seconds, bool update)
@@ -260,9 +261,28 @@ public class AnimationPlayer : AnimationMixer
         if (anim == null) return;
         position = Math.Clamp(seconds, 0, anim.Length);
         ended = false;
+        if (update) StandInPose();
     }
 
     public void Pause() => playing = false;
+
+    // Sets each tracked `<path from RootNode>:<bone>` to the clip's value at the current time.
+    internal void StandInPose()
+    {
+        var anim = Find(assigned);
+        var root = anim == null ? null : GetNodeOrNull<Node>(RootNode);
+        if (root == null) return;
+        for (int i = 0; i < anim.GetTrackCount(); i++)
+        {
+            var path = anim.TrackGetPath(i);
+            var skeleton = root.GetNodeOrNull<Skeleton3D>(path);
+            int bone = skeleton?.FindBone(path.GetConcatenatedSubNames()) ?? -1;
+            if (bone < 0) continue;
+            skeleton.StandInPoser = this;
+            if (anim.TrackGetType(i) == Animation.TrackType.Position3D) skeleton.SetBonePosePosition(bone, anim.PositionTrackInterpolate(i, position));
+            else skeleton.SetBonePoseRotation(bone, anim.RotationTrackInterpolate(i, position));
+        }
+    }
 
     public bool IsPlaying() => playing;
 

@@ -17,6 +17,9 @@ public class Skeleton3D : Node3D
     private readonly List<Bone> bones = new();
     private bool dirty = true;
 
+    // The player that last posed this skeleton; it poses it again each frame.
+    internal AnimationPlayer StandInPoser;
+
     // The importer's way in: bones come parent first, with their rest as the starting pose.
     internal int StandInAddBone(string name, int parent, Transform3D rest)
     {
@@ -88,12 +91,13 @@ public class Skeleton3D : Node3D
         dirty = false;
     }
 
-    // Each frame the poses return to rest, then the modifier children run in order.
+    // Each frame the poses return to rest, the last player poses its clip, then the modifier children run in order.
     internal override void StandInProcess(double delta)
     {
         base.StandInProcess(delta);
         foreach (var b in bones) ResetPose(b);
         dirty = true;
+        if (StandInPoser != null && StandInPoser.IsInsideTree()) StandInPoser.StandInPose();
         foreach (var child in GetChildren())
             if (child is SkeletonModifier3D modifier && modifier.IsInsideTree())
                 modifier._ProcessModificationWithDelta(delta);

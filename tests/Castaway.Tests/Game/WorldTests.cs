@@ -64,6 +64,22 @@ public class WorldTests
     }
 
     [Fact]
+    public void FrankNappingLiesFaceUpOnTopOfTheHammock()
+    {
+        var main = HostRun.Start("--no-save", "--hour=14", "--weather=sunny", "--force-event=afternoon_nap");
+        var frank = main.Director.Actors["frank"];
+        main.Frames(60, () => frank.Posture == Posture.Lie);
+
+        // The tour's measure: the head's forward turned up, the hips well off the ground.
+        var sk = frank.Skeleton;
+        int head = sk.FindBone("Head");
+        var hips = sk.GlobalTransform * sk.GetBoneGlobalPose(sk.FindBone("Hips")).Origin;
+        var up = (sk.GlobalTransform.Basis * sk.GetBoneGlobalPose(head).Basis * sk.GetBoneGlobalRest(head).Basis.Inverse() * frank.Forward).Normalized();
+        Assert.Equal(Posture.Lie, frank.Posture);
+        Assert.True(up.Y > 0.5f && hips.Y > Island.Height(hips.X, hips.Z) + 0.45f, $"facing up {up.Y:0.00}, hips {hips.Y:0.00}");
+    }
+
+    [Fact]
     public void TheScreensaverQuitsOnlyPastTheGraceAndTheJitter()
     {
         var main = HostRun.Start("--screensaver", "--test-mirror", "--no-save");
