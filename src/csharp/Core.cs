@@ -38,7 +38,7 @@ namespace Castaway.Sim
             return TimeOfDay.Night;
         }
         public static bool TryParse(string s, out TimeOfDay t)
-            => Enum.TryParse((s ?? "").Replace("_", ""), true, out t);
+            => Enum.TryParse((s ?? "").Replace("_", ""), true, out t) && Enum.IsDefined(t);
         public static string Name(TimeOfDay t) => t.ToString().ToLowerInvariant();
     }
 
@@ -47,7 +47,7 @@ namespace Castaway.Sim
     public static class Weathers
     {
         public static bool TryParse(string s, out Weather w)
-            => Enum.TryParse((s ?? "").Replace("_", ""), true, out w);
+            => Enum.TryParse((s ?? "").Replace("_", ""), true, out w) && Enum.IsDefined(w);
         public static string Name(Weather w) => w switch
         {
             Weather.LightRain => "light_rain", Weather.HeavyRain => "heavy_rain",

@@ -45,6 +45,7 @@ public class EventLoaderTests
     [InlineData("cooldown_hours", "-1", "cooldown_hours must not be negative")]
     [InlineData("requirements.weather", "[\"drizzle\"]", "unknown weather drizzle")]
     [InlineData("requirements.time_of_day", "[\"noon\"]", "unknown time_of_day noon")]
+    [InlineData("requirements.time_of_day", "[\"7\"]", "unknown time_of_day 7")]
     [InlineData("sequence", "[]", "sequence is empty")]
     [InlineData("sequence", "{}", "sequence is not a list")]
     [InlineData("sequence", "[1]", "sequence: step is not an object")]

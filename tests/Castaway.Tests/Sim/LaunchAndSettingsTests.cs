@@ -60,7 +60,7 @@ public class LaunchOptionsTests
     [InlineData("--seed=-1", "seed must be a whole number")]
     [InlineData("--shot-seconds=0", "shot-seconds must be positive")]
     [InlineData("--weather=drizzle", "unknown weather drizzle")]
-    [InlineData("--weather=muggy", "unknown weather muggy")]
+    [InlineData("--weather=42", "unknown weather 42")]
     [InlineData("--bogus=1", "unknown option --bogus")]
     [InlineData("/x", "unknown option /x")]
     [InlineData("stray", "unknown argument stray")]
