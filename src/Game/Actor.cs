@@ -952,7 +952,7 @@ namespace Castaway.Game
 		{
 			var d = p - GlobalPosition; d.Y = 0;
 			if (d.LengthSquared() < 0.0001) return;
-			float yaw = Mathf.Atan2(d.X, d.Z) + (Kind == "crab" ? Mathf.Pi / 2 : 0f) + ModelYaw;
+			float yaw = Mathf.Atan2(d.X, d.Z) + (Kind == "crab" ? Mathf.Pi / 2 : 0f);
 			var r = Rotation;
 			r.Y = Mathf.LerpAngle(Rotation.Y, yaw, t);
 			Rotation = r;

@@ -80,6 +80,19 @@ public class WorldTests
     }
 
     [Fact]
+    public void ATurtleModelLongerAlongXStillRunsAlongItsHeading()
+    {
+        var turtle = HostRun.Start("--no-save").Director.Actors["turtle"];
+        turtle.ModelYaw = Mathf.Pi / 2;   // as BuildTurtle turns such a model
+        turtle.Model.Rotation = new Vector3(0, turtle.ModelYaw, 0);
+        var to = new Vector3(3, 0, 1);
+        turtle.FaceTowards(turtle.GlobalPosition + to);
+
+        var along = turtle.Model.GlobalTransform.Basis.X.Normalized();
+        Assert.True(Mathf.Abs(along.Dot(to.Normalized())) > 0.99f, $"long side {along}");
+    }
+
+    [Fact]
     public void TheScreensaverQuitsOnlyPastTheGraceAndTheJitter()
     {
         var main = HostRun.Start("--screensaver", "--test-mirror", "--no-save");
