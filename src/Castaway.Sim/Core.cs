@@ -301,7 +301,7 @@ namespace Castaway.Sim
             var e = new EventDef { Source = source };
             var err = errors.Count;
 
-            void hb(string m) => errors.Add(new ValidationError { Source = source, EventId = e.Id, Message = m });
+            void Err(string m) => errors.Add(new ValidationError { Source = source, EventId = e.Id, Message = m });
             string S(JsonObject j, string m) => j[m] is JsonValue v && v.TryGetValue<string>(out var s) ? s : null;
             double D(JsonObject j, string m, double def) => j[m] is JsonValue v ? (v.TryGetValue<double>(out var d) ? d : v.TryGetValue<int>(out var i) ? i : def) : def;
             (int, int)? MD(string s)
@@ -313,51 +313,51 @@ namespace Castaway.Sim
             }
 
             e.SchemaVersion = (int)D(root, "schema_version", 0);
-            if (e.SchemaVersion != SchemaVersion) hb($"schema_version must be {SchemaVersion}");
+            if (e.SchemaVersion != SchemaVersion) Err($"schema_version must be {SchemaVersion}");
             e.Id = S(root, "id"); e.Name = S(root, "name"); e.Category = S(root, "category");
-            if (string.IsNullOrWhiteSpace(e.Id) || !System.Text.RegularExpressions.Regex.IsMatch(e.Id, "^[a-z0-9_]+$")) hb("id missing or not lower_snake_case");
-            if (string.IsNullOrWhiteSpace(e.Name)) hb("name missing");
-            if (string.IsNullOrWhiteSpace(e.Category)) hb("category missing");
-            if (!Ratings.TryParse(S(root, "content_rating"), out e.Rating)) hb("content_rating must be family, classic or after_dark");
+            if (string.IsNullOrWhiteSpace(e.Id) || !System.Text.RegularExpressions.Regex.IsMatch(e.Id, "^[a-z0-9_]+$")) Err("id missing or not lower_snake_case");
+            if (string.IsNullOrWhiteSpace(e.Name)) Err("name missing");
+            if (string.IsNullOrWhiteSpace(e.Category)) Err("category missing");
+            if (!Ratings.TryParse(S(root, "content_rating"), out e.Rating)) Err("content_rating must be family, classic or after_dark");
             e.Weight = D(root, "weight", 1); e.CooldownHours = D(root, "cooldown_hours", 24); e.DurationSeconds = D(root, "duration_seconds", 60);
-            if (e.Weight <= 0) hb("weight must be positive");
-            if (e.CooldownHours < 0) hb("cooldown_hours must not be negative");
+            if (e.Weight <= 0) Err("weight must be positive");
+            if (e.CooldownHours < 0) Err("cooldown_hours must not be negative");
 
             if (root["requirements"] is JsonObject req)
             {
                 foreach (var x in Strs(req["weather"]))
-                    if (Weathers.TryParse(x, out var w)) e.Weather.Add(w); else hb($"unknown weather {x}");
+                    if (Weathers.TryParse(x, out var w)) e.Weather.Add(w); else Err($"unknown weather {x}");
                 foreach (var x in Strs(req["time_of_day"]))
-                    if (Times.TryParse(x, out var t)) e.TimeOfDay.Add(t); else hb($"unknown time_of_day {x}");
+                    if (Times.TryParse(x, out var t)) e.TimeOfDay.Add(t); else Err($"unknown time_of_day {x}");
                 e.Characters = Strs(req["characters"]).ToList();
                 e.Props = Strs(req["props"]).ToList();
                 e.Locations = Strs(req["locations"]).ToList();
             }
 
-            e.Sequence = Steps(root["sequence"], "sequence", hb);
-            if (e.Sequence.Count == 0) hb("sequence is empty");
+            e.Sequence = Steps(root["sequence"], "sequence", Err);
+            if (e.Sequence.Count == 0) Err("sequence is empty");
 
             if (root["outcomes"] is JsonArray outs)
                 foreach (var oz in outs)
                 {
-                    if (!(oz is JsonObject o)) { hb("outcome is not an object"); continue; }
-                    var oc = new EventOutcome { Id = S(o, "id"), Weight = D(o, "weight", 1), Steps = Steps(o["steps"], "outcome steps", hb) };
+                    if (!(oz is JsonObject o)) { Err("outcome is not an object"); continue; }
+                    var oc = new EventOutcome { Id = S(o, "id"), Weight = D(o, "weight", 1), Steps = Steps(o["steps"], "outcome steps", Err) };
                     if (o["effects"] is JsonArray ef) oc.Effects = ef.OfType<JsonObject>().ToList();
-                    if (string.IsNullOrEmpty(oc.Id)) hb("outcome without id");
-                    if (oc.Weight <= 0) hb("outcome weight must be positive");
+                    if (string.IsNullOrEmpty(oc.Id)) Err("outcome without id");
+                    if (oc.Weight <= 0) Err("outcome weight must be positive");
                     e.Outcomes.Add(oc);
                 }
-            e.Cleanup = Steps(root["cleanup"], "cleanup", hb);
+            e.Cleanup = Steps(root["cleanup"], "cleanup", Err);
 
             if (root["story"] is JsonObject st)
             {
                 e.StoryArc = S(st, "arc"); e.StoryStage = (int)D(st, "stage", 0); e.StoryDelayHours = D(st, "delay_hours", 0);
-                if (string.IsNullOrEmpty(e.StoryArc) || e.StoryStage < 1) hb("story needs an arc and a stage of 1 or more");
+                if (string.IsNullOrEmpty(e.StoryArc) || e.StoryStage < 1) Err("story needs an arc and a stage of 1 or more");
             }
             if (root["dates"] is JsonObject dt)
             {
                 e.DateFrom = MD(S(dt, "from")); e.DateTo = MD(S(dt, "to"));
-                if (!e.DateFrom.HasValue || !e.DateTo.HasValue) hb("dates need from and to as MM-DD");
+                if (!e.DateFrom.HasValue || !e.DateTo.HasValue) Err("dates need from and to as MM-DD");
             }
             foreach (var oc in e.Outcomes)
                 foreach (var ef in oc.Effects)
@@ -365,7 +365,7 @@ namespace Castaway.Sim
                     var story = ef["story"] is JsonValue v && v.TryGetValue<string>(out var sv) ? sv : null;
                     if (ef.Count != 1 || story == null
                         || !System.Text.RegularExpressions.Regex.IsMatch(story, "^[a-z_]+:([0-9]+|done)$"))
-                        hb("outcome effect must be {\"story\": \"arc:stage\"} or {\"story\": \"arc:done\"}");
+                        Err("outcome effect must be {\"story\": \"arc:stage\"} or {\"story\": \"arc:done\"}");
                 }
 
             return errors.Count == err ? e : null;

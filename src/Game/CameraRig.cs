@@ -167,12 +167,12 @@ public partial class CameraRig : Node3D
                     at.Y += 1f;
                     float yaw = sway * 0.4f;
                     // FACING him: in front of his body, a touch off to one side.
-                    var face = Subject as Actor;
-                    if (face != null)
+                    var actor = Subject as Actor;
+                    if (actor != null)
                     {
-                        Vector3 fw = face.FacingWorld;
+                        Vector3 fw = actor.FacingWorld;
                         // Clive's model faces along its local -X.
-                        if (face.Id == "clive") fw = face.GlobalTransform.Basis * Vector3.Left;
+                        if (actor.Id == "clive") fw = actor.GlobalTransform.Basis * Vector3.Left;
                         yaw = Mathf.LerpAngle(
                             Mathf.Atan2(fw.X, fw.Z), yaw, 0.3f);
                     }
@@ -193,8 +193,8 @@ public partial class CameraRig : Node3D
                         { closeDist = 4.8f; closeCanopies = false; }
                         else { closeYaw = yaw; closeDist = 4.8f; closeCanopies = false; }
                     }
-                    var stars = new Vector3(Mathf.Sin(closeYaw), 0, Mathf.Cos(closeYaw));
-                    return (at + stars * closeDist
+                    var dir = new Vector3(Mathf.Sin(closeYaw), 0, Mathf.Cos(closeYaw));
+                    return (at + dir * closeDist
                         + Vector3.Up * Mathf.Max(closeDist * 0.37f, 1.8f), at);
                 }
                 goto case "wide";
@@ -220,8 +220,8 @@ public partial class CameraRig : Node3D
                 {
                     // Keep a clear line to HIM: if the current offset and height don't see
                     // him, try heights first, then offsets, and take the first that does.
-                    Vector3 il = Frank.GlobalPosition + Vector3.Up * 1f;
-                    if (!Sees(CamAt(wideOff, wideUp), il))
+                    Vector3 aim = Frank.GlobalPosition + Vector3.Up * 1f;
+                    if (!Sees(CamAt(wideOff, wideUp), aim))
                     {
                         bool found = false;
                         foreach (float up in new[] { 8.8f, 11.5f, 14.5f, 6f, 4.5f })
@@ -229,7 +229,7 @@ public partial class CameraRig : Node3D
                             foreach (float off in new[] { 0f, 0.3f, -0.3f, 0.6f, -0.6f,
                                     0.9f, -0.9f, 1.2f, -1.2f, 1.6f, -1.6f,
                                     2f, -2f, 2.5f, -2.5f })
-                                if (Sees(CamAt(off, up), il)) { wideOff = off; wideUp = up; found = true; break; }
+                                if (Sees(CamAt(off, up), aim)) { wideOff = off; wideUp = up; found = true; break; }
                             if (found) break;
                         }
                     }
@@ -285,9 +285,9 @@ public partial class CameraRig : Node3D
         if (Island == null) return true;
         var s2 = new Vector2(subject.X, subject.Z);
         var p2 = s2 + new Vector2(Mathf.Sin(yaw), Mathf.Cos(yaw)) * dist;
-        System.Collections.Generic.IEnumerable<System.ValueTuple<Vector3, float>> con =
+        IEnumerable<(Vector3 c, float r)> things =
             canopies ? Island.Obstacles.Concat(Island.Canopies) : Island.Obstacles;
-        foreach (var (c, r) in con)
+        foreach (var (c, r) in things)
         {
             var c2 = new Vector2(c.X, c.Z); var ab = p2 - s2;
             float u = Mathf.Clamp((c2 - s2).Dot(ab) / ab.LengthSquared(), 0f, 1f);
@@ -463,10 +463,10 @@ public partial class CameraRig : Node3D
             if (who != null && who.Visible)
             {
                 var (c, r) = Island.Canopies[i];
-                var im = who.GlobalPosition + Vector3.Up;
+                var aim = who.GlobalPosition + Vector3.Up;
                 for (int k = 1; k < 24 && !blocked; k++)
                 {
-                    var p = Cam.GlobalPosition.Lerp(im, k / 24f);
+                    var p = Cam.GlobalPosition.Lerp(aim, k / 24f);
                     if (p.Y > 2.5f && p.Y < 9f
                         && new Vector2(p.X - c.X, p.Z - c.Z).Length() < r) blocked = true;
                 }

@@ -36,10 +36,10 @@ public static class PropFactory
         var mi = new MeshInstance3D { Mesh = m };
         parent.AddChild(mi);
         var b = m.GetAabb();
-        bool zAlong = b.Size.X > b.Size.Z;
+        bool alongX = b.Size.X > b.Size.Z;
         float s = length / Mathf.Max(b.Size.X, b.Size.Z);
         mi.Scale = Vector3.One * s;
-        if (zAlong) mi.RotationDegrees = new Vector3(0, 90, 0);
+        if (alongX) mi.RotationDegrees = new Vector3(0, 90, 0);
         // float partially in the water
         mi.Position = new Vector3(0, -b.Position.Y * s - b.Size.Y * s * 0.18f, 0);
     }
@@ -104,11 +104,11 @@ public static class PropFactory
                 var stick = new MeshInstance3D { Mesh = new CylinderMesh { TopRadius = 0.012f, BottomRadius = 0.02f, Height = 1.0f }, MaterialOverride = M(new Color(0.45f, 0.5f, 0.2f), 0.8f) };
                 stick.RotationDegrees = new Vector3(90, 0, 0); stick.Position = new Vector3(0, 0.02f, 0.5f);
                 p.AddChild(stick);
-                var xz = M(new Color(0.3f, 0.62f, 0.22f), 0.7f);
+                var leaf = M(new Color(0.3f, 0.62f, 0.22f), 0.7f);
                 for (int i = 0; i < 9; i++)
                 {
                     float t = 0.25f + i * 0.08f; float len = 0.55f * Mathf.Sin((i + 1) / 10f * Mathf.Pi);
-                    var b = new MeshInstance3D { Mesh = new BoxMesh { Size = new Vector3(len, 0.01f, 0.07f) }, MaterialOverride = xz };
+                    var b = new MeshInstance3D { Mesh = new BoxMesh { Size = new Vector3(len, 0.01f, 0.07f) }, MaterialOverride = leaf };
                     b.Position = new Vector3(0, 0.02f + 0.03f * Mathf.Sin(i * 0.7f), t);
                     b.RotationDegrees = new Vector3(0, i % 2 == 0 ? 8 : -8, 0);
                     p.AddChild(b);
@@ -451,11 +451,11 @@ public static class PropFactory
                 break;
 
             case "sand_plans": // plans drawn as lines in the sand
-                var blue2 = new Color(0.62f, 0.5f, 0.32f);
-                for (int i = 0; i < 5; i++) Add(p, new BoxMesh { Size = new Vector3(0.05f, 0.01f, 0.9f) }, blue2, new Vector3(-0.3f + i * 0.15f, 0.005f, 0), 0.8f);
-                Add(p, new BoxMesh { Size = new Vector3(1.1f, 0.01f, 0.05f) }, blue2, new Vector3(0.9f, 0.005f, 0), 0.8f);
-                Add(p, new BoxMesh { Size = new Vector3(0.3f, 0.01f, 0.05f) }, blue2, new Vector3(1.35f, 0.005f, 0.1f), 0.8f).RotationDegrees = new Vector3(0, 40, 0);
-                Add(p, new BoxMesh { Size = new Vector3(0.3f, 0.01f, 0.05f) }, blue2, new Vector3(1.35f, 0.005f, -0.1f), 0.8f).RotationDegrees = new Vector3(0, -40, 0);
+                var groove = new Color(0.62f, 0.5f, 0.32f);
+                for (int i = 0; i < 5; i++) Add(p, new BoxMesh { Size = new Vector3(0.05f, 0.01f, 0.9f) }, groove, new Vector3(-0.3f + i * 0.15f, 0.005f, 0), 0.8f);
+                Add(p, new BoxMesh { Size = new Vector3(1.1f, 0.01f, 0.05f) }, groove, new Vector3(0.9f, 0.005f, 0), 0.8f);
+                Add(p, new BoxMesh { Size = new Vector3(0.3f, 0.01f, 0.05f) }, groove, new Vector3(1.35f, 0.005f, 0.1f), 0.8f).RotationDegrees = new Vector3(0, 40, 0);
+                Add(p, new BoxMesh { Size = new Vector3(0.3f, 0.01f, 0.05f) }, groove, new Vector3(1.35f, 0.005f, -0.1f), 0.8f).RotationDegrees = new Vector3(0, -40, 0);
                 p.OnState = (pr, st) => pr.Visible = st == "drawn";
                 p.SetState("hidden");
                 break;

@@ -418,7 +418,7 @@ public partial class Tour : Node
         Engine.TimeScale = 3;
 
         // Each event in turn, at the hour and in the weather it wants.
-        var loop = new List<string>();
+        var exposed = new List<string>();
         foreach (var ev in D.Scheduler.Events.OrderBy(e => e.Source, StringComparer.Ordinal))
         {
             var id = ev.Id;
@@ -446,7 +446,7 @@ public partial class Tour : Node
             D.EventEnded += Grab;
             double total = 0;
             int n = 0;
-            bool free = true;
+            bool covered = true;
             while (result == null && total < ev.TimeoutSeconds + 10)
             {
                 await Seconds(0.2);
@@ -459,7 +459,7 @@ public partial class Tour : Node
                     var fa = frank.GlobalPosition;
                     if (fa.DistanceTo(D.Island.Anchors["behind_rock"]) > 1.4f && !D.OtherCover())
                     {
-                        free = false;
+                        covered = false;
                     }
                 }
 
@@ -470,9 +470,9 @@ public partial class Tour : Node
                     var head = frank.Skeleton.GlobalTransform * frank.Skeleton.GetBoneGlobalPose(frank.Skeleton.FindBone("Head")).Origin;
                     var hips = frank.Skeleton.GlobalTransform * frank.Skeleton.GetBoneGlobalPose(frank.Skeleton.FindBone("Hips")).Origin;
                     int bone = frank.Skeleton.FindBone("Head");
-                    var skel = frank.Skeleton.GlobalTransform.Basis * frank.Skeleton.GetBoneGlobalPose(bone).Basis
+                    var facing = frank.Skeleton.GlobalTransform.Basis * frank.Skeleton.GetBoneGlobalPose(bone).Basis
                         * frank.Skeleton.GetBoneGlobalRest(bone).Basis.Inverse() * frank.Forward;
-                    var up = skel.Normalized();
+                    var up = facing.Normalized();
                     napReport = $"head {head.Y:0.00}, hips {hips.Y:0.00}, ground {Island.Height(hips.X, hips.Z):0.00}, facing up {up.Y:0.00}";
                     // Lying back: face up along his own forward, hips in the air.
                     napOk = up.Y > 0.5f && hips.Y > Island.Height(hips.X, hips.Z) + 0.45f;
@@ -487,9 +487,9 @@ public partial class Tour : Node
 
             D.EventEnded -= Grab;
             Check(result == "completed", $"{id}: {result ?? "did not finish"} (outcome {D.CurrentOutcome ?? "?"}, {total:0} s, {n} shots)");
-            if (!free)
+            if (!covered)
             {
-                loop.Add(id);
+                exposed.Add(id);
             }
 
             if (id == "afternoon_nap")
@@ -502,19 +502,19 @@ public partial class Tour : Node
                 !(frank.Posture == Posture.Launch), $"{id}: Frank free and visible after cleanup");
             Check(clive.Visible || D.Clock.TimeOfDay == TimeOfDay.Night, $"{id}: Clive back after cleanup");
             Check(frank.Appearance != "no_shorts", $"{id}: shorts back on (or leaf skirt) after cleanup");
-            foreach (var fx in new[] { "bruce", "whale", "turtle", "crab_a", "crab_b", "crab_c", "crab_d", "crab_e",
+            foreach (var other in new[] { "bruce", "whale", "turtle", "crab_a", "crab_b", "crab_c", "crab_d", "crab_e",
                 "marina", "tourist_a", "tourist_b", "courier", "taxman", "rival", "pirate_a", "pirate_b", "santa", "ghost", "alien", "monster" })
             {
-                if (D.Actors[fx].Visible)
+                if (D.Actors[other].Visible)
                 {
-                    Check(false, $"{id}: {fx} put away after cleanup");
-                    D.Actors[fx].Visible = false;
+                    Check(false, $"{id}: {other} put away after cleanup");
+                    D.Actors[other].Visible = false;
                 }
             }
         }
         Godot.Engine.TimeScale = 1.5;
-        Check(loop.Count == 0, "Frank is never uncovered outside water or cover (every event, sampled 5x a second)"
-            + (loop.Count > 0 ? ": " + string.Join(", ", loop) : ""));
+        Check(exposed.Count == 0, "Frank is never uncovered outside water or cover (every event, sampled 5x a second)"
+            + (exposed.Count > 0 ? ": " + string.Join(", ", exposed) : ""));
 
         // -- story arcs play through end to end ------------------
         foreach (var arc in new[] { "raft", "crab_war", "marina" })
@@ -540,10 +540,10 @@ public partial class Tour : Node
 
         // -- an event that uses every action the game has ------------------
         // Loaded from the test folder, not from the game's own events.
-        var parsed = new List<ValidationError>();
+        var errors = new List<ValidationError>();
         string testDir = ProjectSettings.GlobalizePath("res://tests/events");
-        var made = EventLoader.LoadAll([testDir], GameContent.Registry(), parsed);
-        Check(parsed.Count == 0 && made.Count == 1, "every-action test event loads (" + string.Join("; ", parsed) + ")");
+        var made = EventLoader.LoadAll([testDir], GameContent.Registry(), errors);
+        Check(errors.Count == 0 && made.Count == 1, "every-action test event loads (" + string.Join("; ", errors) + ")");
         if (made.Count == 1)
         {
             D.Clock.SetHour(10);

@@ -3,44 +3,41 @@ using System;
 using System.Collections.Generic;
 using Castaway.Sim;
 
-
-
-
 namespace Castaway.Game;
 public static class WorldBuilder
 {
-    public static Director Build(Node host, Viewport vp, Settings Settings, LaunchOptions Options, List<string> Diagnostics)
+    public static Director Build(Node host, Viewport vp, Settings settings, LaunchOptions options, List<string> diagnostics)
     {
         var world = new Node3D { Name = "World" };
         host.AddChild(world);
 
         var island = new Island { Name = "Island" };
         world.AddChild(island);
-        var env = new DayNight { Name = "Sky" };
-        world.AddChild(env);
-        env.Ocean = island.OceanMat;
-        env.Ground = island.GroundMat;
-        ApplyQuality(vp, Settings.Quality, env);
+        var sky = new DayNight { Name = "Sky" };
+        world.AddChild(sky);
+        sky.Ocean = island.OceanMat;
+        sky.Ground = island.GroundMat;
+        ApplyQuality(vp, settings.Quality, sky);
 
-        var cam = new CameraRig { Name = "Camera", Cinematic = Settings.CinematicCamera, Island = island };
+        var cam = new CameraRig { Name = "Camera", Cinematic = settings.CinematicCamera, Island = island };
         world.AddChild(cam);
 
-        var settingsRating = Options.Rating ?? Settings.RatingValue;
-        var saveDir = Options.SaveDir ?? Main.UserDir;
-        var store = Options.NoSave ? null : new SaveStore(saveDir + "/world.json");
-        var seed = Options.Seed ?? (ulong)DateTime.UtcNow.Ticks;
+        var settingsRating = options.Rating ?? settings.RatingValue;
+        var saveDir = options.SaveDir ?? Main.UserDir;
+        var store = options.NoSave ? null : new SaveStore(saveDir + "/world.json");
+        var seed = options.Seed ?? (ulong)DateTime.UtcNow.Ticks;
         var save = store?.Load(() => new SaveState { RngState = seed }) ?? new SaveState { RngState = seed };
-        if (store?.LastProblem != null) Diagnostics.Add("save: " + store.LastProblem);
-        if (Options.Seed != null) save.RngState = seed;
+        if (store?.LastProblem != null) diagnostics.Add("save: " + store.LastProblem);
+        if (options.Seed != null) save.RngState = seed;
 
-        bool accel = Options.DaySeconds != null || Options.StartHour != null || Options.TourDir != null || !Settings.RealClock;
-        var clock = new SimClock(accel, Options.DaySeconds ?? (Options.TourDir != null ? 86400 : Settings.DaySeconds), save.SimMinutes);
-        if (Options.StartHour is double sh) clock.SetHour(sh);
+        bool accel = options.DaySeconds != null || options.StartHour != null || options.TourDir != null || !settings.RealClock;
+        var clock = new SimClock(accel, options.DaySeconds ?? (options.TourDir != null ? 86400 : settings.DaySeconds), save.SimMinutes);
+        if (options.StartHour is double sh) clock.SetHour(sh);
 
         var errs = new List<ValidationError>();
         var events = EventLoader.LoadAll(new[] { "res://content/events", Main.UserDir + "/events" }, GameContent.Registry(), errs, Main.ListEvents);
-        foreach (var e in errs) Diagnostics.Add("event file skipped: " + e);
-        Diagnostics.Add($"{events.Count} events loaded; rating {Ratings.Name(settingsRating)}; clock {(accel ? "accelerated" : "real time")}");
+        foreach (var e in errs) diagnostics.Add("event file skipped: " + e);
+        diagnostics.Add($"{events.Count} events loaded; rating {Ratings.Name(settingsRating)}; clock {(accel ? "accelerated" : "real time")}");
 
         var actors = new Dictionary<string, Actor>();
         foreach (var id in GameContent.Characters) { var a = Actor.Make(id); world.AddChild(a); actors[id] = a; }
@@ -96,19 +93,19 @@ public static class WorldBuilder
         var hd = (hR - hL).Normalized(); hL += hd * 0.25f; hR -= hd * 0.25f;
         PropFactory.BuildHammock(props["hammock"], hL, hR, save.Flags.GetValueOrDefault("hammock", "whole"));
 
-        var dir = new Director { Name = "Director", Island = island, Camera = cam, Sky = env, World = world, Actors = actors, Props = props,
-            Scheduler = new Scheduler(events), Save = save, Store = store, Clock = clock, Rng = new Rng(save.RngState), Settings = Settings, Rating = settingsRating, ForceEvent = Options.ForceEvent };
-        dir.SetHammockEnds(hL, hR);
-        dir.LeafHome = leafHome;
-        dir.Weather = new WeatherSystem(save.Weather) { Dynamic = Settings.DynamicWeather };
-        if (Options.Weather != null) dir.Weather.Force(Options.Weather.Value, clock.NowHours, 6);
-        var fx = new WeatherFx { Name = "WeatherFx", Sky = env, Island = island, Cam = cam.Cam };
+        var director = new Director { Name = "Director", Island = island, Camera = cam, Sky = sky, World = world, Actors = actors, Props = props,
+            Scheduler = new Scheduler(events), Save = save, Store = store, Clock = clock, Rng = new Rng(save.RngState), Settings = settings, Rating = settingsRating, ForceEvent = options.ForceEvent };
+        director.SetHammockEnds(hL, hR);
+        director.LeafHome = leafHome;
+        director.Weather = new WeatherSystem(save.Weather) { Dynamic = settings.DynamicWeather };
+        if (options.Weather != null) director.Weather.Force(options.Weather.Value, clock.NowHours, 6);
+        var fx = new WeatherFx { Name = "WeatherFx", Sky = sky, Island = island, Cam = cam.Cam };
         world.AddChild(fx);
-        dir.Fx = fx;
+        director.Fx = fx;
 
-        host.AddChild(dir);
-        env.Hour = clock.Hour;
-        return dir;
+        host.AddChild(director);
+        sky.Hour = clock.Hour;
+        return director;
     }
 
     public static void ApplyQuality(Viewport vp, string q, DayNight sky)
