@@ -6,9 +6,9 @@ public sealed class ResourceLocks
     readonly Dictionary<string, string> held = new();
 
     public static IEnumerable<string> Needs(EventDef e)
-        => ((IEnumerable<string>)e.Characters.Select(c => "character:" + c)
+        => e.Characters.Select(c => "character:" + c)
             .Concat(e.Props.Select(p => "prop:" + p))
-            .Concat(e.Locations.Select(l => "anchor:" + l)));
+            .Concat(e.Locations.Select(l => "anchor:" + l));
 
     public bool TryReserve(EventDef e)
     {

@@ -546,7 +546,7 @@ namespace Castaway.Game
 			{
 				Transparency = BaseMaterial3D.TransparencyEnum.AlphaScissor,
 				AlphaScissorThreshold = 0.35f,
-				AlbedoTexture = (Texture2D)Faces.Get("neutral"),
+				AlbedoTexture = Faces.Get("neutral"),
 				Roughness = 0.7f, CullMode = BaseMaterial3D.CullModeEnum.Disabled
 			};
 			faceQuad = new MeshInstance3D { Mesh = st.Commit(), MaterialOverride = faceMat, Name = "Face", CastShadow = GeometryInstance3D.ShadowCastingSetting.Off };
@@ -718,7 +718,7 @@ namespace Castaway.Game
 			Anim.Play(clip, 0);
 			Anim.Seek(KneelTime, true);
 			currentAnim = clip;
-			return (float)(Anim.GetAnimation(clip).Length - KneelTime);
+			return Anim.GetAnimation(clip).Length - KneelTime;
 		}
 
 		// Möller–Trumbore: the nearest triangle hit in front of the ray's origin
@@ -859,13 +859,13 @@ namespace Castaway.Game
 		{
 			if (anims.Count == 0) return 0f;
 			if (!anims.TryGetValue(name, out var clip)) { GD.PushWarning($"{Id}: no animation {name}"); return 0f; }
-			if (!restart && currentAnim == clip && Anim.IsPlaying()) return (float)Anim.GetAnimation(clip).Length;
+			if (!restart && currentAnim == clip && Anim.IsPlaying()) return Anim.GetAnimation(clip).Length;
 			var a = Anim.GetAnimation(clip);
 			if (loop && a.LoopMode == Animation.LoopModeEnum.None) a.LoopMode = Animation.LoopModeEnum.Linear;
 			Anim.Play(clip, blend, speed);
 			if (restart) Anim.Seek(0, true);
 			currentAnim = clip;
-			return (float)a.Length / Math.Max(0.01f, Math.Abs(speed));
+			return a.Length / Math.Max(0.01f, Math.Abs(speed));
 		}
 
 		public void HoldPose(string name, double time)
@@ -881,7 +881,7 @@ namespace Castaway.Game
 		{
 			FaceName = face;
 			if (faceQuad?.MaterialOverride is StandardMaterial3D mat)
-				mat.AlbedoTexture = (Texture2D)Faces.Get(face);
+				mat.AlbedoTexture = Faces.Get(face);
 			Tweaks?.SetBrows(face);
 		}
 

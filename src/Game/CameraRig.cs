@@ -133,8 +133,7 @@ public partial class CameraRig : Node3D
                     float need = size * 1.7f;
                     if (f.DistanceTo(at) < need)
                     {
-                        Vector3 from = at;
-                        f = from + (f - from).Normalized() * need;
+                        f = at + (f - at).Normalized() * need;
                     }
                     return (f, at.Lerp(centre, 0.15f) + Vector3.Up * 1.5f);
                 }
@@ -380,12 +379,10 @@ public partial class CameraRig : Node3D
                 // when the camera sits on the subject, use the wanted position instead.
                 Vector3 d = pos - sj;
                 if (d.LengthSquared() < 0.01f) d = at - sj;
-                Vector3 f;
-                Vector3 fd = d; fd.Y = 0;
-                f = fd;
+                Vector3 f = d; f.Y = 0;
                 if (f.Length() < 0.2f)
                 {
-                    fd = at - sj; fd.Y = 0; f = fd;
+                    f = at - sj; f.Y = 0;
                 }
                 if (f.Length() < 0.2f) f = Vector3.Back;
                 float hAbs = Mathf.Clamp(d.Y, 0.3f * d.Length(), 0.6f * d.Length());
@@ -428,8 +425,7 @@ public partial class CameraRig : Node3D
                 if (dv.Length() >= min) continue;
                 if (dv.Length() < 0.01f)
                 {
-                    var away = p - look; away.Y = 0;
-                    dv = away;
+                    dv = p - look; dv.Y = 0;
                 }
                 if (dv.Length() < 0.01f) dv = Vector3.Back;
                 dv = dv.Normalized() * min;
@@ -440,8 +436,8 @@ public partial class CameraRig : Node3D
         }
         // Still inside after the pushes: go up over the crowns.
         if (!InCrown(p)) return p;
-        var up = p; up.Y = 9.2f;
-        return up;
+        p.Y = 9.2f;
+        return p;
     }
 
     // How see-through each canopy is, per frame: eased, so leaves thin out over time.

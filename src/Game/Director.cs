@@ -394,8 +394,7 @@ public partial class Director : Node
                     a.LieDown(p0, a.Rotation.Y, true);
                     a.Tweaks.Breathing = false;
                     var baseT = a.Pivot.Transform;
-                    var intent = duration > 0 ? duration : 4.0;
-                    double plen = intent;
+                    double plen = duration > 0 ? duration : 4.0;
                     return new Timed(plen, t =>
                     {
                         float u = (float)(t / plen);
@@ -408,7 +407,7 @@ public partial class Director : Node
                 // only Frank has all the gestures; Clive falls back to something he knows
                 if (!a.HasLogical(g)) g = a.Id == "clive" ? (g == "shake_head" ? "no" : g == "nod" ? "yes" : "dance") : g;
                 float gl = a.PlayLogical(g, true, 1f, true, 0.2);
-                return new Timed(duration > 0 ? duration : Math.Max(0.5, (double)gl),
+                return new Timed(duration > 0 ? duration : Math.Max(0.5, gl),
                     null, () => a.PlayLogical("idle"));
             }
             case "emote":
@@ -620,7 +619,7 @@ public partial class Director : Node
                     a.Seated = true;
                     if (Fast) { a.HoldPose("sit_idle", 0); return null; }
                     float l0 = a.PlayLogical("sit", false, 1f, true, 0.2);
-                    return new Timed(Math.Max(0.4, (double)l0), null,
+                    return new Timed(Math.Max(0.4, l0), null,
                         () => a.PlayLogical("sit_idle"));
                 }
                 a.Kneel();
@@ -641,10 +640,10 @@ public partial class Director : Node
                     a.Seated = false;
                     float l1 = a.PlayLogical("stand", false, 1f, true, 0.2);
                     a.Posture = Posture.Stand;
-                    return new Timed(Math.Max(0.4, (double)l1), null, () => a.PlayLogical("idle"));
+                    return new Timed(Math.Max(0.4, l1), null, () => a.PlayLogical("idle"));
                 }
                 float l = a.StandFromKneel();
-                return new Timed(Math.Max(0.4, (double)l), null, () => a.PlayLogical("idle"));
+                return new Timed(Math.Max(0.4, l), null, () => a.PlayLogical("idle"));
             }
             case "camera_cue":
             {
@@ -731,9 +730,8 @@ public partial class Director : Node
                     return null;
                 }
                 a.MoveTo(to, st.Flag("run"), false);
-                var vanish = new Then(new Until(() => a.Arrived, st.Num("timeout", 20), null),
+                return new Then(new Until(() => a.Arrived, st.Num("timeout", 20), null),
                     () => { a.GlobalPosition = to; a.Stop(); a.Settle(); a.Visible = false; a.Away = true; });
-                return vanish;
             }
             case "exit":
             {

@@ -99,7 +99,7 @@ public sealed class IdleBrain
         if (doing != null && doing.StartsWith("to_fix:") && a.Arrived)
         {
             Put("fixing:" + doing.Substring(7));
-            a.PlayLogical(a.HasLogical("fix") == true ? "fix" : "push", loop: false);
+            a.PlayLogical(a.HasLogical("fix") ? "fix" : "push", loop: false);
             wait = 5;
             return;
         }

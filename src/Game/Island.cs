@@ -104,7 +104,7 @@ public partial class Island : Node3D
                 st.AddVertex(c);
             }
         st.GenerateNormals();
-        var mesh = (ArrayMesh)st.Commit();
+        var mesh = st.Commit();
         var mi = new MeshInstance3D { Mesh = mesh, Name = "Ground" };
         GroundMat = new ShaderMaterial { Shader = GD.Load<Shader>("res://shaders/ground.gdshader") };
         mi.MaterialOverride = GroundMat;

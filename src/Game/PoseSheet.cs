@@ -83,7 +83,7 @@ public static class PoseSheet
         if (set == "lying") { await Lying(root, dir, dn); return; }
         if (set == "cast") { await Cast(root, dir); return; }
         var poses = set.StartsWith("clip:")
-            ? Enumerable.Range(0, 8).Select(i => (set[5..], (float)i * 0.3f)).ToList()
+            ? Enumerable.Range(0, 8).Select(i => (set[5..], i * 0.3f)).ToList()
             : set == "gestures" ? new List<(string, float)>
             {
                 ("idle", 0), ("stretch", 1.4f), ("yawn", 1.2f), ("scratch_head", 1.5f), ("shake_fist", 0.1f),

@@ -552,7 +552,7 @@ public static class PropFactory
             float t0 = i / (float)N, t1 = (i + 1) / (float)N;
             float w0 = Mathf.Sin(t0 * Mathf.Pi) * 0.85f + 0.15f, w1 = Mathf.Sin(t1 * Mathf.Pi) * 0.85f + 0.15f;
             Vector3 c0 = Curve(t0), c1 = Curve(t1);
-            Vector3 l0 = c0 - across * w0, r0 = c0 + across * w0 + Vector3.Down * 0.0f;
+            Vector3 l0 = c0 - across * w0, r0 = c0 + across * w0;
             Vector3 l1 = c1 - across * w1, r1 = c1 + across * w1;
             l0.Y += 0.06f * w0; r0.Y += 0.06f * w0; l1.Y += 0.06f * w1; r1.Y += 0.06f * w1; // lift the edges with the width
             // two triangles per segment; culling is off so both sides show

@@ -62,7 +62,7 @@ public partial class Tour : Node
     }
 
     private void Shot(string name)
-        => ((Texture2D)GetViewport().GetTexture()).GetImage().SavePng(Dir + "/" + name + ".png");
+        => GetViewport().GetTexture().GetImage().SavePng(Dir + "/" + name + ".png");
 
     /// Timed play-through for specific events, fast, for quick iteration on
     /// things like the crab war.
@@ -117,8 +117,7 @@ public partial class Tour : Node
             Check(result == "completed", id + ": " + (result ?? "did not finish"));
         }
 
-        bool crowns = D.Camera.CrownFrames * 50 <= D.Camera.Frames;
-        Check(crowns, $"the camera stays out of the palm crowns ({D.Camera.CrownFrames} of {D.Camera.Frames} frames inside one; {D.Camera.CrownCuts} cuts)");
+        Check(D.Camera.CrownFrames * 50 <= D.Camera.Frames, $"the camera stays out of the palm crowns ({D.Camera.CrownFrames} of {D.Camera.Frames} frames inside one; {D.Camera.CrownCuts} cuts)");
         report.Add($"{report.Count(r => r.StartsWith("PASS"))} passed, {fails} failed");
         File.WriteAllLines(Dir + "/report.txt", report);
         Main.Quit(fails == 0 ? 0 : 1);
@@ -574,10 +573,9 @@ public partial class Tour : Node
         }
 
         // -- weather: Frank stops and takes cover, nothing piles up behind him --
-        var wsys = D.Weather;
         async Task Weathered(Weather w, double secs, string name)
         {
-            wsys.Force(w, D.Clock.NowHours, 6);
+            D.Weather.Force(w, D.Clock.NowHours, 6);
             await Seconds(secs);
             D.Camera.Cue("wide", null);
             await Seconds(1.5);
@@ -611,7 +609,7 @@ public partial class Tour : Node
         Check(D.Scheduler.Events.Where(e => e.Props.Contains("hammock"))
             .All(e => !D.Scheduler.Eligible(e, D.View(), D.Save, out _)),
             "torn hammock: no hammock events");
-        wsys.Force(Weather.Sunny, D.Clock.NowHours, 6);
+        D.Weather.Force(Weather.Sunny, D.Clock.NowHours, 6);
         double since = 0;
         while (D.Save.Damage.Count > 0 && since < 60)
         {
