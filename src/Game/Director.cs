@@ -451,7 +451,7 @@ public partial class Director : Node
                 {
                     if (p.Wearer != null) p.Wearer = null;
                     if (a.Id == "frank") p.Hold(a.Hand, PropOffset(p.Id), PropRot(p.Id));
-                    else p.Hold(a.Hand, Vector3.Zero, new Vector3(0, 0, 0));
+                    else p.Hold(a.Hand, Vector3.Zero, Vector3.Zero);
                     p.Visible = true;
                 }
                 return new Timed(Math.Max(0.6, len * 0.9), t =>

@@ -193,7 +193,7 @@ public partial class Island : Node3D
         Obstacles.Add((tentAt, 1.0f));
 
         Place("res://assets/props/Bonfire.fbx", OnGround(0.8f, 0.6f), 0.45f, name: "Fire");
-        Place("res://assets/props/WoodLog.fbx", OnGround(1.9f, 0.3f), 0.32f, HammockBDeg);
+        Place("res://assets/props/WoodLog.fbx", OnGround(1.9f, 0.3f), 0.32f, 80f);
         Place("res://assets/props/WoodLog.fbx", OnGround(0.2f, 1.7f), 0.32f, 10f);
         Place("res://assets/scenery/Prop_Chest_Closed.gltf", OnGround(-1.6f, -0.4f), 0.6f, 20f, name: "Crate");
         Place("res://assets/scenery/Prop_Barrel.gltf", OnGround(-2.3f, 0.2f), 0.8f);

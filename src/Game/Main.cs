@@ -44,15 +44,7 @@ public partial class Main : Node3D
 
         if (Options.Mode == LaunchMode.Help)
         {
-            GD.Print("Castaway Chronicles - an animated castaway screensaver\n\n" +
-                "  castaway-chronicles                 run in a window (demo)\n" +
-                "  castaway-chronicles --screensaver   full screen; any key, click or mouse move exits\n" +
-                "  castaway-chronicles --configure     settings window\n" +
-                "  Windows: /s (run)  /c (settings)  /p <HWND> (preview)\n\n" +
-                "  --rating=family|classic|after_dark  humour rating for this run\n" +
-                "  --day-seconds=N                     accelerated clock: one day lasts N seconds (default: real time)\n" +
-                "  --diagnostics                       print what loaded and any problems, then continue\n" +
-                "  --help                              this text");
+            GD.Print(LaunchOptions.HelpText);
             GetTree().Quit(0);
             return;
         }

@@ -26,7 +26,7 @@ public static class PoseSheet
             RotationDegrees = new Vector3(-90, 0, 0), Modulate = Colors.Black });
         var cam = new Camera3D { Fov = 45, Current = true };
         root.AddChild(cam);
-        cam.Position = new Vector3(0, 5.5f, 1.5f); cam.LookAt(new Vector3(0, 0, 0));
+        cam.Position = new Vector3(0, 5.5f, 1.5f); cam.LookAt(Vector3.Zero);
         for (int i = 0; i < 15; i++) await root.ToSignal(root.GetTree(), SceneTree.SignalName.ProcessFrame);
         root.GetViewport().GetTexture().GetImage().SavePng($"{dir}/lying-top.png");
         cam.Position = new Vector3(0, 0.8f, 5.5f); cam.LookAt(new Vector3(0, 0.3f, 0));

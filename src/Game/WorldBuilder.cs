@@ -88,8 +88,8 @@ public static class WorldBuilder
         props["sand_plans"].PutAt(world, A["plans_spot"]);
         var leafHome = Island.OnGround(-1.9f, 0.9f) + Vector3.Up * 0.02f;
         props["palm_leaf"].PutAt(world, leafHome, new Vector3(0, 35, 0));
-        var hL = Island.Polar(52, -3) + Vector3.Up * 1.25f;
-        var hR = Island.Polar(80, -3) + Vector3.Up * 1.25f;
+        var hL = Island.Polar(Island.HammockADeg, -3) + Vector3.Up * 1.25f;
+        var hR = Island.Polar(Island.HammockBDeg, -3) + Vector3.Up * 1.25f;
         var hd = (hR - hL).Normalized(); hL += hd * 0.25f; hR -= hd * 0.25f;
         PropFactory.BuildHammock(props["hammock"], hL, hR, save.Flags.GetValueOrDefault("hammock", "whole"));
 
