@@ -112,7 +112,7 @@ public sealed class WeatherSystem
     }
 
     // Past halfway the skin has already started showing the new one - and
-    // everything that sits on it (the stamina drain above all) has to agree.
+    // everything that sits on it (the events' weather rules above all) has to agree.
     public Weather Effective(double now) =>
         State.Next is { } n && Blend(now) >= 0.5 ? Next!.Value : Current;
 

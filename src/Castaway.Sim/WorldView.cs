@@ -5,9 +5,9 @@ namespace Castaway.Sim
 {
     /// <summary>
     /// Everything the filter is allowed to know about the world, as plain data.
-    /// The game fills one in from its node graph and RenderingServer; the tool
-    /// fills one in from the command line. Requirement checks read this and
-    /// nothing else, so the offline tool answers identically.
+    /// The game fills one in from its node graph; a test fills one in by
+    /// hand. Requirement checks read this and nothing else, so both are
+    /// judged alike.
     /// </summary>
     public sealed class WorldView
     {

@@ -61,7 +61,7 @@ public partial class CameraRig : Node3D
         haveClear = false;
         closeOk = false;     // next close shot picks its OWN view of the new subject
         cutNext = true;
-        subjectSize = -1f;   // cast is rebuilt per room: measure the new ones
+        subjectSize = -1f;   // a new subject: measure it afresh
     }
 
     /// <summary>The subject's reach on the ground, for the rare big one.</summary>

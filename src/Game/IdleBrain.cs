@@ -14,16 +14,16 @@ public sealed class IdleBrain
     private double sweat;
     private double leafTime;
     private Director.Activity? act;
-    private readonly SaveState seen = new SaveState();   // per-actor -- Barnaby's patter shouldn't make Clive's toolbox less fresh
+    private readonly SaveState seen = new SaveState();   // per-actor -- what one actor has done doesn't make another's activities less fresh
     private Weather actWeather;
     public IdleBrain(Director d, string who) { this.d = d; this.who = who; }
     private void Put(string? state) => doing = state;
     /// <summary>The event the actor's carrying out right now, for tests to assert on.</summary>
     public string? ActivityId => act?.Def.Id;
-    /// <summary>Drive the actor through a specific event's phases -- the test harness's tap on an ActorB. The
-    /// picker is bypassed; weather still interrupts (a storm ends a piggyback) and the patter still fires.</summary>
+    /// <summary>Drive the actor through a specific idle activity -- the tour's way in. The
+    /// picker is bypassed; weather still interrupts (a storm ends the activity).</summary>
     public void Force(EventDef def) { Interrupt(); act = new Director.Activity(d, def); actWeather = d.Now; Put("act"); }
-    /// <summary>Drop the actor's current activity and free the hands -- a stinger, a storm, a potion, a lock.</summary>
+    /// <summary>Drop the actor's current activity and free the hands -- an event starting, a storm.</summary>
     public void Interrupt()
     {
         if (act == null) return;

@@ -187,9 +187,9 @@ public partial class Island : Node3D
         // Camp.
         var tentAt = Polar(ShelterDeg, -3.6f);
         // Turn the tent towards the viewpoint, plus a quarter-turn.
-        float toPlayer = Mathf.RadToDeg(Mathf.Atan2(-tentAt.X, 20f - tentAt.Z));
+        float toViewpoint = Mathf.RadToDeg(Mathf.Atan2(-tentAt.X, 20f - tentAt.Z));
         Shelter = Place("res://assets/props/Tent.fbx", tentAt,
-            height: 2f, yawDeg: toPlayer + 90f, name: "Shelter");
+            height: 2f, yawDeg: toViewpoint + 90f, name: "Shelter");
         Obstacles.Add((tentAt, 1.0f));
 
         Place("res://assets/props/Bonfire.fbx", OnGround(0.8f, 0.6f), 0.45f, name: "Fire");
@@ -238,9 +238,9 @@ public partial class Island : Node3D
     private void BuildAnchors()
     {
         var tentAt = Polar(ShelterDeg, -3.6f);
-        var toPlayer = -tentAt;
-        toPlayer.Y = 0f;
-        toPlayer = toPlayer.Normalized();
+        var toCentre = -tentAt;
+        toCentre.Y = 0f;
+        toCentre = toCentre.Normalized();
         var b = Bounds(Shelter);
         var c = Shelter.GlobalTransform * b.GetCenter();
         bool alongX = b.Size.X >= b.Size.Z;
@@ -254,7 +254,7 @@ public partial class Island : Node3D
             AnchorYaw[n] = Mathf.DegToRad(yawDeg);
         }
         A("shelter_bed", new Vector3(c.X, Height(c.X, c.Z) + 0.05f, c.Z), Mathf.RadToDeg(yawRad));
-        A("shelter_front", OnGround(tentAt.X + toPlayer.X * 1.9f, tentAt.Z + toPlayer.Z * 1.9f));
+        A("shelter_front", OnGround(tentAt.X + toCentre.X * 1.9f, tentAt.Z + toCentre.Z * 1.9f));
         A("camp_fire", OnGround(1.4f, 1.3f));
         A("camp_centre", OnGround(0.2f, 2.4f));
         A("crate", OnGround(-1.3f, 0.3f));
@@ -272,12 +272,12 @@ public partial class Island : Node3D
         var hA = Polar(HammockADeg, -3f);
         var hB = Polar(HammockBDeg, -3f);
         var mid = (hA + hB) / 2f;
-        toPlayer = -mid;
-        toPlayer.Y = 0f;
-        toPlayer = toPlayer.Normalized();
+        toCentre = -mid;
+        toCentre.Y = 0f;
+        toCentre = toCentre.Normalized();
         float hamYaw = Mathf.RadToDeg(Mathf.Atan2(hB.X - hA.X, hB.Z - hA.Z));
         A("hammock_mid", mid with { Y = mid.Y + 0.85f }, hamYaw);
-        A("hammock_side", OnGround(mid.X + toPlayer.X * 1.1f, mid.Z + toPlayer.Z * 1.1f), hamYaw);
+        A("hammock_side", OnGround(mid.X + toCentre.X * 1.1f, mid.Z + toCentre.Z * 1.1f), hamYaw);
         var roped = hB + (hA - hB).Normalized() * 0.55f;
         A("hammock_rope", OnGround(roped.X, roped.Z));
 

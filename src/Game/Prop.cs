@@ -10,7 +10,7 @@ public partial class Prop : Node3D
     public Actor Wearer;       // who's wearing it
     public Tween Fall;         // fall tween, killed on any move
     /// <summary>One place prop state changes are announced; fires equally for
-    /// player and AI so presentation never depends on who did it.</summary>
+    /// events and idle activities so presentation never depends on who did it.</summary>
     public System.Action<Prop, string> OnState;
     public void SetState(string state)
     {

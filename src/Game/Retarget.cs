@@ -5,7 +5,7 @@ using Godot;
 
 namespace Castaway.Game;
 
-/// Retarget gameplay animations from a character pack onto the player's body.
+/// Retarget animations from an animation pack onto the characters' bodies.
 ///
 /// No assumption about skeleton realization: every rig is walked collecting each
 /// Node3D's transform on the way to the Skeleton3D, per-bone rest models are kept

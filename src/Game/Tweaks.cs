@@ -18,7 +18,7 @@ public partial class Tweaks : SkeletonModifier3D
 
 	public bool Breathing = false;
 
-	/// <summary>Fetal curl: flatten the legs so sitting tucks them under the torso.</summary>
+	/// <summary>Flatten the legs away, so the mermaid's tail stands in for them.</summary>
 	public bool FoldLegs = false;
 
 	float lookYaw, lookPitch, t;
