@@ -23,7 +23,7 @@ namespace Castaway.Game
 		public string FaceName = "neutral";
 		public Posture Posture;
 		public bool Away;
-		public Node3D Hand;          // where a carried pawn appears
+		public Node3D Hand;          // where a carried prop appears
 		public Vector3 Forward = Vector3.Back;
 		public Vector3 FacingWorld => Skeleton == null
 			? GlobalTransform.Basis * Forward
@@ -628,9 +628,9 @@ namespace Castaway.Game
 
 		private void BuildBelly()
 		{
-			int wrap = Skeleton.FindBone("Abdomen"), chest = Skeleton.FindBone("Torso");
-			if (wrap < 0) return;
-			var xf = Skeleton.GetBoneGlobalRest(wrap);
+			int abdomen = Skeleton.FindBone("Abdomen"), chest = Skeleton.FindBone("Torso");
+			if (abdomen < 0) return;
+			var xf = Skeleton.GetBoneGlobalRest(abdomen);
 			float drop = Skeleton.GetBoneGlobalRest(chest).Origin.Y - xf.Origin.Y;    // abdomen to torso
 			var mount = new BoneAttachment3D { BoneName = "Abdomen", Name = "BellyMount" };
 			Skeleton.AddChild(mount);
@@ -759,9 +759,9 @@ namespace Castaway.Game
 				var mesh = m.Mesh;
 				for (int s = 0; s < mesh.GetSurfaceCount(); s++)
 				{
-					var white = (m.GetSurfaceOverrideMaterial(s) ?? mesh.SurfaceGetMaterial(s)) as BaseMaterial3D;
+					var original = (m.GetSurfaceOverrideMaterial(s) ?? mesh.SurfaceGetMaterial(s)) as BaseMaterial3D;
 					var mat = new ShaderMaterial { Shader = shader };
-					mat.SetShaderParameter("tex", white?.AlbedoTexture);
+					mat.SetShaderParameter("tex", original?.AlbedoTexture);
 					mat.SetShaderParameter("main_color", main);
 					mat.SetShaderParameter("light_color", light);
 					mat.SetShaderParameter("dark_color", dark);
@@ -840,8 +840,8 @@ namespace Castaway.Game
 
 		private void BuildClive()
 		{
-			bool crab = Id == "crab_b" || Id == "crab_d";   // these two use the other crab model
-			Load(crab ? "res://assets/characters/CrabB.gltf" : "res://assets/characters/Clive.gltf",
+			bool crabB = Id == "crab_b" || Id == "crab_d";   // these two use the other crab model
+			Load(crabB ? "res://assets/characters/CrabB.gltf" : "res://assets/characters/Clive.gltf",
 				Id == "clive" ? 0.42f : 0.34f);
 			if (Id != "clive") Tint(CrabTints[Mathf.Abs(Id.GetHashCode()) % CrabTints.Length]);
 			anims["idle"] = "Idle"; anims["walk"] = "Walk"; anims["run"] = "Walk"; anims["bite"] = "Bite_InPlace";

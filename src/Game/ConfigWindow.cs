@@ -231,8 +231,8 @@ public partial class ConfigWindow : Control
             DaySeconds = 300,              // a quick cycle to see the sky move
             Seed = 42, StartHour = 9.5,    // and always the same day to judge it on
         };
-        var b = WorldBuilder.Build(previewHost, previewVp, Clone(work), opts, new List<string>());
-        b.Settings.EventFrequency = "chaotic";
+        var director = WorldBuilder.Build(previewHost, previewVp, Clone(work), opts, new List<string>());
+        director.Settings.EventFrequency = "chaotic";
         Engine.MaxFps = work.EffectiveFps;
         Say($"Preview: {Ratings.Name(work.RatingValue)} rating, " +
             $"{(work.DynamicWeather ? "changing" : "fine")} weather, {work.Quality} quality.");

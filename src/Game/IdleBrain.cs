@@ -112,9 +112,9 @@ public sealed class IdleBrain
             Put(null);   // the next tick loops if there are more
             wait = 3; return;
         }
-        bool hot = w == Weather.LightRain || w == Weather.Heatwave;   // the umbrella days
+        bool leafWeather = w == Weather.LightRain || w == Weather.Heatwave;   // the umbrella days
         // First spell of proper daytime rain: off to pick the palm leaf. It's his now.
-        if (hot && doing == null && a.Arrived)
+        if (leafWeather && doing == null && a.Arrived)
         {
             var leaf = d.Props["palm_leaf"];
             if (leaf.Holder == null) { Put("get_leaf"); a.MoveTo(leaf.GlobalPosition + (a.GlobalPosition - leaf.GlobalPosition).Normalized() * 0.5f); return; }
@@ -126,7 +126,7 @@ public sealed class IdleBrain
         }
         if (doing == "leaf")
         {
-            if (!hot) { DropLeaf(a); return; }
+            if (!leafWeather) { DropLeaf(a); return; }
             leafTime += dt;
             // every so often the leaf goes back and another activity gets a chance
             if (leafTime > 25 && a.Arrived)

@@ -81,9 +81,9 @@ public partial class Tweaks : SkeletonModifier3D
 		else
 		{
 			// Animal face bones (mirrored L/R): eyebrows rotate and lift.
-			int oL = skel.FindBone("Eyebrow.L"), oR = skel.FindBone("Eyebrow.R");
-			if (oL >= 0) { skel.SetBonePoseRotation(oL, skel.GetBonePoseRotation(oL) * new Quaternion(Vector3.Forward, Mathf.DegToRad(browL))); skel.SetBonePosePosition(oL, skel.GetBonePosePosition(oL) + Vector3.Up * browLift * 2f); }
-			if (oR >= 0) { skel.SetBonePoseRotation(oR, skel.GetBonePoseRotation(oR) * new Quaternion(Vector3.Forward, Mathf.DegToRad(browR))); skel.SetBonePosePosition(oR, skel.GetBonePosePosition(oR) + Vector3.Up * browLift * 2f); }
+			int browBoneL = skel.FindBone("Eyebrow.L"), browBoneR = skel.FindBone("Eyebrow.R");
+			if (browBoneL >= 0) { skel.SetBonePoseRotation(browBoneL, skel.GetBonePoseRotation(browBoneL) * new Quaternion(Vector3.Forward, Mathf.DegToRad(browL))); skel.SetBonePosePosition(browBoneL, skel.GetBonePosePosition(browBoneL) + Vector3.Up * browLift * 2f); }
+			if (browBoneR >= 0) { skel.SetBonePoseRotation(browBoneR, skel.GetBonePoseRotation(browBoneR) * new Quaternion(Vector3.Forward, Mathf.DegToRad(browR))); skel.SetBonePosePosition(browBoneR, skel.GetBonePosePosition(browBoneR) + Vector3.Up * browLift * 2f); }
 		}
 	}
 }
