@@ -320,32 +320,12 @@ public partial class CameraRig : Node3D
     Vector3 ClearDirection(Vector3 subject, float preferred, float dist, bool canopies = false)
     {
         Vector3 D(float yaw) => new Vector3(Mathf.Sin(yaw), 0, Mathf.Cos(yaw));
-        bool Clear(float yaw)
-        {
-            if (Island == null) return true;
-            var s2 = new Vector2(subject.X, subject.Z);
-            var p2 = s2 + new Vector2(D(yaw).X, D(yaw).Z) * dist;
-            IEnumerable<(Vector3 c, float r)> things =
-                canopies ? Island.Obstacles.Concat(Island.Canopies) : Island.Obstacles;
-            foreach (var (c, r) in things)
-            {
-                var c2 = new Vector2(c.X, c.Z);
-                var ab = p2 - s2;
-                // Skip the FIRST stretch: obstacles right under the subject aren't
-                // between it and anything.
-                float u = Mathf.Clamp((c2 - s2).Dot(ab) / ab.LengthSquared(), 0f, 1f);
-                if (u <= 0.08f) continue;
-                if ((s2 + ab * u).DistanceTo(c2) < r + 0.9f) return false;
-            }
-            return true;
-        }
         // Stick with the last clear direction while it still is.
-        if (haveClear && Clear(clearYaw)) return D(clearYaw);
+        if (haveClear && YawClear(subject, clearYaw, dist, canopies)) return D(clearYaw);
         // Then the preferred direction, then further and further around it.
-        foreach (float off in new[] { 0f, 0.35f, -0.35f, 0.7f, -0.7f, 1.05f, -1.05f,
-                1.4f, -1.4f, 1.75f, -1.75f, 2.1f, -2.1f, 2.6f, -2.6f, 3.1f })
-            if (Clear(preferred + off)) { clearYaw = preferred + off; haveClear = true; return D(clearYaw); }
-        haveClear = false; return D(preferred);
+        haveClear = FindYaw(subject, preferred, dist, canopies, out var yaw);
+        if (haveClear) clearYaw = yaw;
+        return D(yaw);
     }
 
     /// <summary>Place the camera where the show says NOW, once, so the first rendered
