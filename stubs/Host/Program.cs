@@ -54,7 +54,8 @@ public static class Program
                 // Paced by Engine.MaxFps (60 when uncapped, as V-Sync would); a late frame does not make the next ones hurry.
                 double frame = 1.0 / (Engine.MaxFps > 0 ? Engine.MaxFps : 60);
                 next = Math.Max(next + frame, clock.Elapsed.TotalSeconds - frame);
-                if (next > clock.Elapsed.TotalSeconds) Thread.Sleep(TimeSpan.FromSeconds(next - clock.Elapsed.TotalSeconds));
+                double wait = next - clock.Elapsed.TotalSeconds;
+                if (wait > 0) Thread.Sleep(TimeSpan.FromSeconds(wait));
                 double now = clock.Elapsed.TotalSeconds;
                 delta = now - last;
                 last = now;
