@@ -843,7 +843,7 @@ namespace Castaway.Game
 			bool crabB = Id == "crab_b" || Id == "crab_d";   // these two use the other crab model
 			Load(crabB ? "res://assets/characters/CrabB.gltf" : "res://assets/characters/Clive.gltf",
 				Id == "clive" ? 0.42f : 0.34f);
-			if (Id != "clive") Tint(CrabTints[Mathf.Abs(Id.GetHashCode()) % CrabTints.Length]);
+			if (Id != "clive") Tint(CrabTints[Id.Sum(c => c) % CrabTints.Length]);
 			anims["idle"] = "Idle"; anims["walk"] = "Walk"; anims["run"] = "Walk"; anims["bite"] = "Bite_InPlace";
 			anims["dance"] = "Dance"; anims["yes"] = "Yes"; anims["no"] = "No"; anims["jump"] = "Jump";
 			anims["hit"] = "HitRecieve"; anims["pickup"] = "Bite_Front"; anims["tread"] = "Idle"; anims["swim"] = "Walk";
@@ -1082,7 +1082,7 @@ namespace Castaway.Game
 			if (Kind is "shark" or "whale" or "monster") { pos.Y = SwimDepth; GlobalPosition = pos; return; }
 			if (Kind == "ghost") { pos.Y = ground + 0.35f; GlobalPosition = pos; return; }
 			if (Kind == "bird") return;
-			if (ground < -0.45f && (Kind is "frank" or "mermaid" or "turtle"))
+			if (ground < -0.45f && (Kind is "frank" or "mermaid" or "turtle" or "visitor"))
 			{
 				Posture = Posture.Swim;
 				pos.Y = SwimDepth;

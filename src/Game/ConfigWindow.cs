@@ -248,9 +248,8 @@ public partial class ConfigWindow : Control
         var save = new SaveStore(Main.UserDir + "/world.json").Load(() => new SaveState());
         var events = EventLoader.LoadAll(new[] { "res://content/events", Main.UserDir + "/events" },
             GameContent.Registry(), new List<ValidationError>(), Main.ListEvents);
-        int found = events.Count(e => save.Discovered.Contains(e.Id));
-        tab.AddChild(new Label { Text =
-            $"Discovered {found} of {events.Count} events. Events count once you have watched them to the end." });
+        var count = new Label();
+        tab.AddChild(count);
 
         // Off means a not-yet-seen event shows as "? ? ?" rather than giving the
         // story away. Seen events always show their real name and category.
@@ -263,6 +262,8 @@ public partial class ConfigWindow : Control
 
         void Rebuild()
         {
+            int found = events.Count(e => save.Discovered.Contains(e.Id));
+            count.Text = $"Discovered {found} of {events.Count} events. Events count once you have watched them to the end.";
             list.Clear();
             // Grouped by category, alphabetical by name within each.
             foreach (var e in events.OrderBy(e => e.Category).ThenBy(e => e.Name))
@@ -276,6 +277,7 @@ public partial class ConfigWindow : Control
             }
         }
         reveal.Toggled += v => { work.ShowJournalNames = v; Rebuild(); };
+        refresh.Add(() => reveal.ButtonPressed = work.ShowJournalNames);
         Rebuild();
 
         var reset = new Button { Text = "Reset world...", CustomMinimumSize = new Vector2(160, 36) };
@@ -289,8 +291,10 @@ public partial class ConfigWindow : Control
         };
         confirm.Confirmed += () =>
         {
+            string failed = null;
             foreach (var f in new[] { "/world.json", "/world.json.bak", "/world.json.tmp" })
-                try { System.IO.File.Delete(Main.UserDir + f); } catch { }
+                try { System.IO.File.Delete(Main.UserDir + f); } catch (Exception e) { failed ??= e.Message; }
+            if (failed != null) { Say("The world could not be reset: " + failed); return; }
             save = new SaveState();
             Rebuild();
             Say("The world has been reset.");

@@ -19,7 +19,7 @@ public static class Prof
         public Scope(string n) { name = n; start = On ? Stopwatch.GetTimestamp() : 0; }
         public void Dispose()
         {
-            if (!On) return;
+            if (!On || start == 0) return;
             ticks.TryGetValue(name, out long t);
             ticks[name] = t + Stopwatch.GetTimestamp() - start;
         }

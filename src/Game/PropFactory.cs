@@ -248,7 +248,7 @@ public static class PropFactory
 
             case "sos_rocks":
                 var stone = new Color(0.55f, 0.55f, 0.58f);
-                Letter(p, -1f, S, 9, stone); Letter(p, 0f, O, 12, stone); Letter(p, 1f, S, 9, stone);
+                Letter(p, -1f, S, 9, stone); Letter(p, 0f, t => O(t * 11 / 12f), 12, stone); Letter(p, 1f, S, 9, stone);
                 p.OnState = (pr, st) => pr.Visible = st == "laid";
                 p.SetState("hidden");
                 break;

@@ -12,13 +12,17 @@ public class ToolTests
         var user = HostRun.NewUserDir();
         new SaveStore(user + "/world.json").Save(new SaveState { Discovered = { "fishing", "sunbathing" } });
 
-        var (code, output) = HostRun.Run(string.Join("\n", "select Humour 0", "toggle Changing weather", "press Apply",
-            "press Journal", "show", "press Reset world...", "press OK", "press Save"), "--", "--configure");
+        var (code, output) = HostRun.Run(string.Join("\n", "press Journal", "toggle Show the names of events not seen yet",
+            "press Restore defaults", "press Settings", "select Humour 0", "toggle Changing weather", "press Apply",
+            "press Journal", "show", "press Reset world...", "press OK", "show", "press Save"), "--", "--configure");
 
         Assert.Equal(0, code);
         var saved = Settings.Load(user + "/settings.json");
         Assert.Equal(("family", false), (saved.Rating, saved.DynamicWeather));
         Assert.Contains("Discovered 2 of 63 events", output);
+        Assert.Contains("Discovered 0 of 63 events", output);
+        Assert.Contains("check \"Show the names of events not seen yet\" off", output);
+        Assert.DoesNotContain(", not seen yet)", output);
         Assert.False(File.Exists(user + "/world.json"));
     }
 

@@ -29,6 +29,13 @@ public class WorldTests
         Assert.NotNull(finished);
         Assert.Contains(log, l => l.StartsWith("weather: "));
         Assert.Equal(d.Clock.Hour, d.Sky.Hour, 3);
+
+        var stones = d.Props["sos_rocks"].FindChildren("*", "MeshInstance3D", true, false).Cast<Node3D>().Select(s => s.Position).ToList();
+        Assert.All(stones, s => Assert.Single(stones, o => o.DistanceTo(s) < 0.05f));
+        var courier = d.Actors["courier"];
+        courier.GlobalPosition = new Vector3(40, 0, 0);
+        courier.Settle();
+        Assert.Equal((Posture.Swim, courier.SwimDepth), (courier.Posture, courier.GlobalPosition.Y));
     }
 
     [Fact]
